@@ -1,0 +1,9 @@
+using System;
+
+namespace Rennonex.Model
+{
+    public class IgnoreMeException : ApplicationException
+    {
+        public IgnoreMeException() { }
+    }
+}

@@ -1,0 +1,18 @@
+namespace Rennonex;
+
+public class WebmConversionProfile : FfmpegConversionProfile
+{
+	private const string SoftwareArgs = "-hide_banner -y {0} -c:v libvpx -b:v 1900K -crf 10 -f webm {1} \"{2}\"";
+
+	public override string FormatName => "webm";
+
+	public override string GetFfmpegCommandArgs()
+	{
+		var args = string.Format(SoftwareArgs
+			, Input.Count > 1 ? Input.Aggregate((result, input) => "-i \"" + input + "\" " + result) : "-i \"" + Input[0] + "\""
+			, VideoScaleCommandArg, OutputFileName
+		);
+
+		return args;
+	}
+}
