@@ -37,8 +37,8 @@ public class ApplicationController : Controller {
 		var crisp = CrispClient.Instance;
 		try {
 			var attachments = new List<TicketAttachment>();
-			if (File.Exists(Application.LogFilePath)) {
-				var logContent = Encoding.UTF8.GetBytes(File.ReadAllText(Application.LogFilePath,Encoding.UTF8));
+			if (System.IO.File.Exists(Application.LogFilePath)) {
+				var logContent = Encoding.UTF8.GetBytes(System.IO.File.ReadAllText(Application.LogFilePath,Encoding.UTF8));
 				var limit = logContent.Length - 1000000;
 				if (limit > 0) {
 					var limitedByteArray = new byte[1000000];

@@ -43,7 +43,7 @@ public class DownloadsController : ControllerBase {
 			});
 			waitHandle.WaitOne();
 			if (error != null) return StatusCode(500,error.ToJson(false).ToBase64());
-			Download download = null;
+			Model.Download download = null;
 			if (requestDownloadObject.MediaType == MediaType.Video) download = DownloadManager.AddNewVideoDownload((VideoInfo)mediaInfo,requestDownloadObject);
 			if (requestDownloadObject.MediaType == MediaType.Playlist) download = DownloadManager.AddNewPlaylistDownload((PlaylistInfo)mediaInfo,requestDownloadObject);
 			if (requestDownloadObject.MediaType == MediaType.Channel) download = DownloadManager.AddNewChannelDownload((ChannelInfo)mediaInfo,requestDownloadObject);
@@ -86,7 +86,7 @@ public class DownloadsController : ControllerBase {
 	[HttpGet]
 	public IActionResult GetLatest(MediaType mediaType) {
 		var downloads = DownloadManager.DownloadsToView().ToArray();
-		Download lastDownload = null;
+		Model.Download lastDownload = null;
 		switch (mediaType) {
 		case MediaType.Video:
 			lastDownload = downloads.OrderByDescending(x => x.Timestamp).FirstOrDefault(y => y.IsActive);

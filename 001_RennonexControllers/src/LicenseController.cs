@@ -71,7 +71,7 @@ public class LicenseController : Controller
 
         try
         {
-            LicenseFactory.LicenseHelper.Activate(key);
+            LicenseFactory.LicenseHelper.ActivateLicense(key);
 
             if (LicenseFactory.LicenseHelper.LicenseEngine == LicenseEngineType.Current)
                 ElectronHelper.IpcSend("license-activated");
@@ -90,7 +90,7 @@ public class LicenseController : Controller
     {
         try
         {
-            LicenseFactory.LicenseHelper.ActivateTrial(code);
+            LicenseFactory.LicenseHelper.ActivateLicense(code);
 
             int final_days = LicenseFactory.LicenseHelper.TrialDaysLeft;
 
@@ -126,7 +126,7 @@ public class LicenseController : Controller
 
         try
         {
-            LicenseFactory.LicenseHelper.GenerateTrial(name, email);
+            LicenseFactory.LicenseHelper.GenerateTrialCode(name, email);
             ElectronHelper.IpcSend("trial-activated");
         }
         catch (Exception ex)
@@ -145,7 +145,7 @@ public class LicenseController : Controller
     {
         try
         {
-            LicenseFactory.LicenseHelper.Deactivate();
+            LicenseFactory.LicenseHelper.DeactivateLicense();
             ElectronHelper.IpcSend("license-deactivated");
             GameAnalytics.AddDesignEvent("license:deactivated");
         }

@@ -205,7 +205,7 @@ namespace Rennonex
 			Downloads = new ObservableCollection<Model.Download>(preservedDownloads.Select(dp =>
 			{
 				if (dp is VideoDownloadPreserved)
-					return new VideoDownload(dp);
+					return (Model.Download)new VideoDownload(dp);
 
 				return dp is PlaylistDownloadPreserved ? new PlaylistDownload(dp) : new ChannelDownload(dp);
 			}));

@@ -356,6 +356,17 @@ namespace Rennonex
         {
             return AccessLicenseKey();
         }
+
+        public LicenseEngineType LicenseEngine => LicenseEngineType.Current;
+
+        /// <summary>Checks the server, then revalidates the stored licence; throws when asked and no licence or trial is in force.</summary>
+        public void CheckGenuineness(bool throwIfInvalid = false)
+        {
+            CheckServerHealth();
+            ValidateLicense();
+            if (throwIfInvalid && !IsPlus)
+                throw new UnauthorizedAccessException("No valid licence or trial.");
+        }
         #region Public method
         public void ActivateLicense(string key)
         {

@@ -337,7 +337,7 @@ namespace Rennonex.Model
                 }
                 else if (audioLink == null)
                 {
-                    var links = MediaLink.UpdateLink(SourceUrl, MediaLink.Itag);
+                    var links = MediaLink.UpdateLink(SourceUrl, MediaLink.Itag, null);
 
                     if (links != null)
                     {

@@ -24,10 +24,7 @@ using GameAnalyticsSDK.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Rennonex.Data;
-using Rennonex.Data.DownloaderCore.Model;
-using Rennonex.Data.SimpleInjection;
 using Rennonex.Resources;
-using Rennonex.Services;
 using Rennonex.TalviNia;
 
 namespace Rennonex.Providers;

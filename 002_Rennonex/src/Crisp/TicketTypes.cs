@@ -1,0 +1,8 @@
+namespace Rennonex.Crisp
+{
+	public enum TicketTypes
+	{
+		Private,
+		Public
+	}
+}

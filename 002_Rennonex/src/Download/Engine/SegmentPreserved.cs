@@ -1,0 +1,6 @@
+namespace Rennonex.Download.Engine
+{
+	public class SegmentPreserved
+	{
+	}
+}

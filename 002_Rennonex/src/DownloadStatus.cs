@@ -1,0 +1,20 @@
+namespace Rennonex
+{
+	public enum DownloadStatus
+	{
+		Idle,
+		Queued,
+		Preparing,
+		Downloading,
+		Recording,
+		Merging,
+		Converting,
+		Paused,
+		Pausing,
+		Completed,
+		Done,
+		Error,
+		Canceled,
+		FileNotFound
+	}
+}

@@ -1,0 +1,7 @@
+namespace Rennonex
+{
+	public class FfmpegConversionProfilePreserved : IPreserved
+	{
+		public string Type { get; set; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace Rennonex
+{
+	[AttributeUsage(AttributeTargets.Field)]
+	public class FrameSizeAttribute : Attribute
+	{
+		public int Height { get; set; }
+	}
+}

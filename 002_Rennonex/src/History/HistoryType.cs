@@ -1,0 +1,10 @@
+namespace Backend.History.Enums
+{
+	public enum HistoryType
+	{
+		Video,
+		Playlist,
+		Channel,
+		Externally
+	}
+}

@@ -1,0 +1,9 @@
+namespace Rennonex
+{
+	public interface IPreservable<T> where T : IPreserved
+	{
+		void FromPreserved(T preserved);
+
+		T ToPreserved();
+	}
+}

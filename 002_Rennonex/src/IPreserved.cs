@@ -1,0 +1,6 @@
+namespace Rennonex
+{
+	public interface IPreserved
+	{
+	}
+}

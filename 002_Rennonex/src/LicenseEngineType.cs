@@ -1,0 +1,8 @@
+namespace Rennonex
+{
+	public enum LicenseEngineType
+	{
+		Legacy,
+		Current
+	}
+}

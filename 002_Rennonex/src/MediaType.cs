@@ -1,0 +1,9 @@
+namespace Rennonex
+{
+	public enum MediaType
+	{
+		Video,
+		Playlist,
+		Channel
+	}
+}

@@ -1,0 +1,9 @@
+using System.Net.NetworkInformation;
+
+namespace Rennonex
+{
+	public class NetworkMonitor
+	{
+		public bool Connected => NetworkInterface.GetIsNetworkAvailable();
+	}
+}

@@ -1,0 +1,7 @@
+namespace Rennonex
+{
+	public static class NodeWrapper
+	{
+		public static string ExeName => throw new NotImplementedException();
+	}
+}

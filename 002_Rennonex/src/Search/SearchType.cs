@@ -1,0 +1,9 @@
+namespace Rennonex.Search
+{
+	public enum SearchType
+	{
+		Video,
+		Playlist,
+		Channel
+	}
+}

@@ -1,0 +1,6 @@
+namespace Rennonex
+{
+	public class StreamRecordingTaskPreserved : IPreserved
+	{
+	}
+}

@@ -1,0 +1,7 @@
+namespace Rennonex
+{
+	public static class TrayHelper
+	{
+		public static void ShowTrayNotification(string message) => throw new NotImplementedException();
+	}
+}

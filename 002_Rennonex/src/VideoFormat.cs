@@ -1,0 +1,10 @@
+namespace Rennonex
+{
+	public enum VideoFormat
+	{
+		Unknown,
+		Mp4,
+		WebM,
+		Flv
+	}
+}

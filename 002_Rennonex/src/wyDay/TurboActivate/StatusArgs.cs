@@ -1,0 +1,7 @@
+namespace wyDay.TurboActivate
+{
+    public class StatusArgs : EventArgs
+    {
+        public TA_TrialStatus Status { get; set; }
+    }
+}
