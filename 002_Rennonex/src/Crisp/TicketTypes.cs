@@ -2,7 +2,6 @@ namespace Rennonex.Crisp
 {
 	public enum TicketTypes
 	{
-		Private,
-		Public
+		Private
 	}
 }
