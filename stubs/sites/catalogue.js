@@ -57,6 +57,10 @@ const VIDEOS = [
 	{ id: 'rnxVideo004', channel: 'nightsky', title: 'Night sky timelapse', source: 'cellauto', duration: 4, published: '2024-01-12', views: 905,
 		description: 'Stars drifting over four seconds.',
 		itags: [18, 160, 134, 278, 243, 140, 251], audio: [{ lang: 'en', tone: 220 }] },
+	// Its stream bytes are sent paced (about 300 KB/s, sendFile in site.js): a download takes several seconds.
+	{ id: 'rnxSlowVid01', channel: 'nightsky', title: 'Slow harbour timelapse', source: 'sierpinski', duration: 20, published: '2023-09-30', views: 412,
+		description: 'Twenty seconds of boats coming and going.', paced: true,
+		itags: [18, 134, 243, 140, 251], audio: [{ lang: 'en', tone: 262 }] },
 	// Unlisted and age-restricted: the player answers LOGIN_REQUIRED; no page lists it.
 	{ id: 'rnxAgeLock1', channel: 'nightsky', title: 'Night sky, late edition', source: 'cellauto', duration: 4, published: '2024-02-02', views: 77,
 		description: 'Shown only to signed-in adults.', unlisted: true, ageRestricted: true, itags: [], audio: [] },

@@ -6,6 +6,8 @@
 'use strict';
 const fs = require('fs');
 const crypto = require('crypto');
+const { pipeline } = require('stream');
+const { setTimeout: sleep } = require('timers/promises');
 const { SEGMENT_SECONDS, AVATAR_SIZES } = require('./catalogue');
 
 const SITE = 'https://www.youtube.com';
@@ -14,6 +16,7 @@ const PLAYLIST_PAGE = 2; // the site pages 100 playlist items and 30 channel vid
 const CHANNEL_PAGE = 2; // catalogue gets small pages so that the continuation requests are used
 const LIVE_WINDOW = 5; // segments in a live media playlist
 const URL_LIFETIME = 6 * 3600; // seconds a stream URL stays valid
+const PACE_BYTES = 30 * 1024; // a paced video's stream bytes go out this many every 100 ms (~300 KB/s)
 const WEB_VERSION = '2.20240422.01.00';
 const API_KEY = 'rnx-local-innertube-key';
 
@@ -492,8 +495,9 @@ function site(req, res, url, body) {
 // ---- stream.example ----
 
 // Byte ranges come from a Range header (206) or, as the media host also takes them, from a
-// range=<first>-<last> query parameter (200 with just those bytes).
-function sendFile(req, res, file, type, rangeParam) {
+// range=<first>-<last> query parameter (200 with just those bytes). Paced: the body is written
+// PACE_BYTES every 100 ms, as a throttled media server sends it.
+function sendFile(req, res, file, type, rangeParam, paced) {
 	const size = fs.statSync(file).size;
 	let start = 0, end = size - 1, status = 200;
 	const headers = { 'Content-Type': type, 'Accept-Ranges': 'bytes', 'Cache-Control': 'private, max-age=21298' };
@@ -514,7 +518,10 @@ function sendFile(req, res, file, type, rangeParam) {
 	headers['Content-Length'] = end - start + 1;
 	res.writeHead(status, headers);
 	if (req.method === 'HEAD') return res.end();
-	fs.createReadStream(file, { start, end }).pipe(res);
+	if (!paced) return fs.createReadStream(file, { start, end }).pipe(res);
+	pipeline(fs.createReadStream(file, { start, end, highWaterMark: PACE_BYTES }), async function* (chunks) {
+		for await (const chunk of chunks) { yield chunk; await sleep(100); }
+	}, res, () => {}); // a client that hangs up ends it
 }
 
 const expired = e => !/^\d+$/.test(e || '') || Number(e) < Date.now() / 1000;
@@ -615,7 +622,7 @@ function streams(req, res, url) {
 		const s = v?.streams.find(x => x.itag === Number(q.get('itag')) && (x.lang || null) === q.get('lang'));
 		if (!s) return send(res, 404, 'no such stream', 'text/plain');
 		if (expired(q.get('expire'))) return send(res, 403, 'expired', 'text/plain');
-		return sendFile(req, res, s.file, s.mime, q.get('range'));
+		return sendFile(req, res, s.file, s.mime, q.get('range'), v.paced);
 	}
 	if ((m = /^\/api\/manifest\/hls_variant\/expire\/(\d+)\/id\/([\w-]{11})\//.exec(p))) {
 		const v = videoById(m[2]);
