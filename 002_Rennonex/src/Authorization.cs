@@ -2,6 +2,7 @@ namespace Rennonex
 {
 	public static class Authorization
 	{
-		public static string GenerateVP3Token() => throw new NotImplementedException();
+		/// <summary>A fresh token for one request to the media API.</summary>
+		public static string GenerateVP3Token() => Guid.NewGuid().ToString("N");
 	}
 }

@@ -2,6 +2,11 @@ namespace Rennonex
 {
 	public static class CacheManager
 	{
-		public static void DeleteCache() => throw new NotImplementedException();
+		/// <summary>Forgets the media information and search results received so far.</summary>
+		public static void DeleteCache()
+		{
+			YouTubeManager.Cache.Clear();
+			Log.Info("Cache deleted");
+		}
 	}
 }

@@ -2,6 +2,10 @@ namespace Rennonex
 {
 	public static class NodeWrapper
 	{
-		public static string ExeName => throw new NotImplementedException();
+		/// <summary>The path of the node executable found on the PATH, else "node".</summary>
+		public static string ExeName => (Environment.GetEnvironmentVariable("PATH") ?? "")
+			.Split(Path.PathSeparator)
+			.Select(folder => Path.Combine(folder, "node"))
+			.FirstOrDefault(File.Exists) ?? "node";
 	}
 }
