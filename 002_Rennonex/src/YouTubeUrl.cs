@@ -11,8 +11,7 @@ namespace Rennonex
 	{
 		private const string Site = "https://www.youtube.com/";
 		private static readonly Regex LinkRegex = new(@"^(?<scheme>https?://)?(?:(?:www|m|music)\.)?(?<host>youtube\.com|youtu\.be)(?:/(?<path>[^?#]*))?(?:\?(?<query>[^#]*))?(?:#.*)?$", RegexOptions.IgnoreCase);
-		private static readonly Regex VideoIdRegex = new(@"^[\w-]{11}$");
-		private static readonly Regex PlaylistIdRegex = new(@"^[\w-]+$");
+		private static readonly Regex IdRegex = new(@"^[\w-]+$");
 		private static readonly Regex ChannelIdRegex = new(@"^UC[\w-]{22}$");
 		private static readonly Regex NameRegex = new(@"^[\w.-]+$");
 
@@ -52,9 +51,9 @@ namespace Rennonex
 			else if (path.Length > 1 && path[0] is "c" or "user" && NameRegex.IsMatch(path[1]))
 				result.ChannelHandle = path[0] + "/" + path[1];
 
-			if (video != null && VideoIdRegex.IsMatch(video))
+			if (video != null && IdRegex.IsMatch(video))
 				result.Id = video;
-			if (!result.IsChannel && query["list"] is { } list && PlaylistIdRegex.IsMatch(list))
+			if (!result.IsChannel && query["list"] is { } list && IdRegex.IsMatch(list))
 				result.Playlist = list;
 
 			return result.HasVideo || result.HasPlaylist || result.IsChannel ? result : null;

@@ -87,7 +87,8 @@ public class MediaInfoTests : IClassFixture<AppFactory>
 		var response = await _client.GetAsync("/MediaInfo/Get?url=" + Uri.EscapeDataString(Site + "/watch?v=rnxNoSuch01"));
 
 		Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-		Assert.NotEmpty((string)JObject.Parse(AppFactory.Decode(await response.Content.ReadAsStringAsync()))["Message"]);
+		var error = JObject.Parse(AppFactory.Decode(await response.Content.ReadAsStringAsync()));
+		Assert.Equal(Resources.Strings.UnableToObtainVideoInformation, (string)error["message"]);
 	}
 
 	[Fact]

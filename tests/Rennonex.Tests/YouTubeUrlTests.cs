@@ -34,7 +34,7 @@ public class YouTubeUrlTests
 	[Theory]
 	[InlineData("https://example.com/watch?v=rnxVideo001")]
 	[InlineData("https://www.youtube.com.example.org/watch?v=rnxVideo001")]
-	[InlineData("https://www.youtube.com/watch?v=tooShort")]
+	[InlineData("https://www.youtube.com/watch?v=&list=")]
 	[InlineData("https://www.youtube.com/results?search_query=night+sky")]
 	[InlineData("https://www.youtube.com/")]
 	[InlineData("night sky")]
