@@ -67,7 +67,7 @@ public class LicenseController : Controller
     [HttpGet]
     public IActionResult ActivateKey(string key)
     {
-        key = key.Trim();
+        key = key?.Trim();
 
         try
         {

@@ -36,7 +36,7 @@ namespace Rennonex
 
 		public static string StripHtmlTags(this string value) => value == null ? null : Regex.Replace(value, "<[^>]*>", string.Empty);
 
-		public static string ToBase64(this string value) => Convert.ToBase64String(Encoding.UTF8.GetBytes(value ?? string.Empty));
+		public static string ToBase64(this string value) => Convert.ToBase64String(Encoding.UTF8.GetBytes(value));
 
 		public static int ToInt32(this string value) => int.Parse(value, CultureInfo.InvariantCulture);
 
