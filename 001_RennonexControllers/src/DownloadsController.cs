@@ -145,7 +145,7 @@ public class DownloadsController : ControllerBase {
 	public async Task<IActionResult> PlayFile(string id) {
 		var downloadId = Guid.Parse(id);
 		var download = DownloadManager.DownloadsFlatten.SingleOrDefault(d => d.Id == downloadId);
-		if (download != null && download.Status == DownloadStatus.Done && FileSystem.FileOrDirectoryExists(download.FileName)) {
+		if (download != null && download.Status == DownloadStatus.Completed && FileSystem.FileOrDirectoryExists(download.FileName)) {
 			await Electron.Shell.OpenPathAsync(download.FileName);
 		}
 		return NoContent();
@@ -216,7 +216,7 @@ public class DownloadsController : ControllerBase {
 	public async Task<IActionResult> OpenFolder(string id) {
 		var downloadId = Guid.Parse(id);
 		var download = DownloadManager.DownloadsFlatten.SingleOrDefault(d => d.Id == downloadId);
-		if (download != null && download.Status == DownloadStatus.Done && FileSystem.FileOrDirectoryExists(download.FileName)) {
+		if (download != null && download.Status == DownloadStatus.Completed && FileSystem.FileOrDirectoryExists(download.FileName)) {
 			await Electron.Shell.OpenPathAsync(download.MediaType == MediaType.Playlist ? download.FileName : Path.GetDirectoryName(download.FileName));
 		}
 		return NoContent();

@@ -63,6 +63,8 @@ namespace Rennonex
 
 				download.CreateFileName(downloadRequest.Folder, extractAudio);
 			}
+			else
+				download.FileName = Path.Combine(downloadRequest.Folder ?? Configuration.GetValue<string>("VideoDownloadFolder"), downloadRequest.FileName);
 
 			EnsureUniqueFileName(download);
 

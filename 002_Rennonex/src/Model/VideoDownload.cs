@@ -616,11 +616,14 @@ namespace Rennonex.Model
 
             if (args.IsCanceled)
             {
-
+                Status = DownloadStatus.Canceled;
+                DownloadManager.Queue.Update();
             }
             else if (args.Error != null)
             {
+                Status = DownloadStatus.Error;
                 TrayHelper.ShowTrayNotification(string.Format(Strings.TrayNotificationDownloadError, Name));
+                DownloadManager.Queue.Update();
             }
             else
             {
