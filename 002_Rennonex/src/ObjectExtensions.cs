@@ -10,6 +10,7 @@ namespace Rennonex
 		{
 			ContractResolver = new CamelCasePropertyNamesContractResolver(),
 			ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
+			TypeNameHandling = TypeNameHandling.Auto,
 			NullValueHandling = ignoreNullValues ? NullValueHandling.Ignore : NullValueHandling.Include
 		};
 
