@@ -7,6 +7,7 @@ namespace Rennonex
 	{
 		private readonly FfmpegProcess _process = new();
 		private bool _canceled;
+		private Task _work;
 
 		public FfmpegWrapper(FfmpegConversionProfile profile) => ConversionProfile = profile;
 
@@ -16,13 +17,14 @@ namespace Rennonex
 
 		public event EventHandler<ConversionEndedEventArgs> ConversionEnded;
 
-		public void Convert() => Task.Run(Run);
+		public void Convert() => _work = Task.Run(Run);
 
-		/// <summary>Stops ffmpeg and deletes what it has written so far; ConversionEnded then reports the cancellation.</summary>
+		/// <summary>Stops ffmpeg, deletes what it has written so far and returns once ConversionEnded has reported the cancellation.</summary>
 		public void Cancel()
 		{
 			_canceled = true;
 			_process.Quit();
+			_work?.Wait();
 		}
 
 		private void Run()
