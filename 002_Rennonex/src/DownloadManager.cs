@@ -214,7 +214,7 @@ namespace Rennonex
 
 			foreach (var download in DownloadsFlatten.ToList())
 			{
-				if (!FileSystem.FileOrDirectoryExists(download.FileName))
+				if (download.Status == DownloadStatus.Completed && !FileSystem.FileOrDirectoryExists(download.FileName))
 					download.Status = DownloadStatus.FileNotFound;
 			}
 

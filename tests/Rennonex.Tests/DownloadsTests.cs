@@ -52,7 +52,7 @@ public class DownloadsTests : IClassFixture<AppFactory>
 		for (var stopwatch = Stopwatch.StartNew(); stopwatch.Elapsed < TimeSpan.FromSeconds(60); await Task.Delay(200))
 		{
 			download = (await List(client)).SingleOrDefault(d => (string)d["id"] == id);
-			if (download != null && (int)download["status"] == (int)status && (also == null || also(download)))
+			if (download != null && (also == null || also(download)) && (int)download["status"] == (int)status)
 				return download;
 		}
 		Assert.Fail($"{id} is {download?["status"]}, not {status}");
@@ -176,20 +176,22 @@ public class DownloadsTests : IClassFixture<AppFactory>
 	public async Task PauseAndResumeContinueWhereTheDownloadStopped()
 	{
 		var download = await New(Video(SlowVideo, DesiredAction.DownloadMp4, VideoQuality._360p));
-		await WaitFor(download, DownloadStatus.Downloading, d => (double)d["progress"] > 30);
+		await WaitFor(download, DownloadStatus.Downloading, d => BytesDownloaded(d) > 500_000);
 
 		await _client.GetAsync($"/Downloads/Pause?id={download["id"]}");
-		var progress = (double)(await WaitFor(download, DownloadStatus.Paused))["progress"];
+		var paused = BytesDownloaded(await WaitFor(download, DownloadStatus.Paused));
 
 		await _client.GetAsync($"/Downloads/Resume?id={download["id"]}");
-		await WaitFor(download, DownloadStatus.Downloading);
-		for (var status = await Status(download); (int)status["status"] == (int)DownloadStatus.Downloading; status = await Status(download))
-		{
-			Assert.True((double)status["progress"] >= progress, $"{status["progress"]} < {progress}: it started over");
-			await Task.Delay(200);
-		}
-		var done = await WaitFor(download, DownloadStatus.Completed);
+		var done = await ContinuesToTheEnd(_client, (string)download["id"], paused);
 		Assert.Equal("h264,aac", Probe((string)done["fileName"]));
+
+		var channel = await New(new { id = "UCrnxNightSky00000000002", type = (int)MediaType.Channel, action = (int)DesiredAction.DownloadMp4,
+			aq = 128, vq = (int)VideoQuality._360p, playlistItems = new[] { SlowVideo } });
+		await WaitFor(channel, DownloadStatus.Downloading);
+		await _client.GetAsync($"/Downloads/Pause?id={channel["id"]}");
+		await WaitFor(channel, DownloadStatus.Paused);
+		await _client.GetAsync($"/Downloads/Resume?id={channel["id"]}");
+		await WaitFor(channel, DownloadStatus.Completed);
 	}
 
 	[Fact]
@@ -261,35 +263,36 @@ public class DownloadsTests : IClassFixture<AppFactory>
 	public async Task TheListSurvivesARestartAndAnInterruptedDownloadResumes()
 	{
 		var data = Directory.CreateTempSubdirectory("rennonex-restart").FullName;
-		string id, file;
+		string id;
 
 		await using (var program = await SeparateProgram.Start(data))
 		{
-			await program.Client.GetAsync($"/Settings/Set?key=VideoDownloadFolder&value={Uri.EscapeDataString(Path.Combine(data, "video"))}");
-			var response = await program.Client.PostAsync("/Downloads/New", Json(Video("rnxVideo003", DesiredAction.DownloadMp4, VideoQuality._360p)));
+			await program.Client.GetAsync($"/Settings/Set?key=AudioDownloadFolder&value={Uri.EscapeDataString(data)}");
+			var response = await program.Client.PostAsync("/Downloads/New", Json(Video(SlowVideo, DesiredAction.ExtractAac, VideoQuality._360p)));
 			id = (string)JObject.Parse(AppFactory.Decode(await response.Content.ReadAsStringAsync()))["id"];
-			file = (string)(await WaitFor(program.Client, id, DownloadStatus.Completed))["fileName"];
+			await WaitFor(program.Client, id, DownloadStatus.Downloading, d => BytesDownloaded(d) > 300_000);
 		}
 
-		// make it look as if the program ended halfway through the download, with garbage in the half it has
-		var saved = Path.Combine(data, "Rennonex", ".downloads.data");
-		var downloads = JArray.Parse(File.ReadAllText(saved));
-		var task = downloads.Single()["downloadTask"]!;
-		var original = File.ReadAllBytes(file);
-		var half = original.Length / 2;
-		downloads.Single()["status"] = (int)DownloadStatus.Downloading;
-		task["state"] = (int)Download.Engine.DownloaderState.Working;
-		task["segments"]!.Single()["transferred"] = half;
-		File.WriteAllText(saved, downloads.ToString());
-		File.WriteAllBytes(file, Enumerable.Repeat((byte)0xAA, half).Concat(original.Skip(half).Select(b => (byte)~b)).ToArray());
+		var saved = JArray.Parse(File.ReadAllText(Path.Combine(data, "Rennonex", ".downloads.data"))).Single();
+		var savedBytes = saved["downloadTask"]!["downloads"]!.Sum(part => part["segments"]!.Sum(segment => (long)segment["transferred"]));
+		Assert.True(savedBytes > 0);
 
 		await using (var program = await SeparateProgram.Start(data))
-			await WaitFor(program.Client, id, DownloadStatus.Completed);
-
-		var resumed = File.ReadAllBytes(file);
-		Assert.All(resumed.Take(half), b => Assert.Equal(0xAA, b));
-		Assert.Equal(original.Skip(half), resumed.Skip(half));
+		{
+			var done = await ContinuesToTheEnd(program.Client, id, savedBytes);
+			Assert.Equal("aac", Probe((string)done["fileName"]));
+		}
 	}
+
+	private static long BytesDownloaded(JObject download) => (long)download["downloadTask"]!["bytesDownloaded"];
+
+	/// <summary>Waits for the download to complete, checking that it never has fewer bytes than it had when it stopped.</summary>
+	private static Task<JObject> ContinuesToTheEnd(HttpClient client, string id, long bytesBefore)
+		=> WaitFor(client, id, DownloadStatus.Completed, download =>
+		{
+			Assert.True((int)download["status"] != (int)DownloadStatus.Downloading || BytesDownloaded(download) >= bytesBefore, "it started over");
+			return true;
+		});
 
 	/// <summary>The program in a process of its own, ended the way the system ends it (SIGTERM), so that it saves and restores.</summary>
 	private sealed class SeparateProgram : IAsyncDisposable

@@ -131,8 +131,9 @@ namespace Rennonex.Model
 
         public override void Start()
         {
+            var paused = Status == DownloadStatus.Paused;
             PrepareDownload();
-            if (Status == DownloadStatus.Paused)
+            if (paused)
             {
                 IEnumerable<VideoDownload> downloads = from download in Items where (download.Status == DownloadStatus.Paused) select download;
                 foreach (VideoDownload download in downloads)
