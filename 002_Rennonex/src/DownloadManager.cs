@@ -63,6 +63,8 @@ namespace Rennonex
 
 				download.CreateFileName(downloadRequest.Folder, extractAudio);
 			}
+			else
+				download.FileName = Path.Combine(downloadRequest.Folder ?? Configuration.GetValue<string>("VideoDownloadFolder"), downloadRequest.FileName);
 
 			EnsureUniqueFileName(download);
 
@@ -212,7 +214,7 @@ namespace Rennonex
 
 			foreach (var download in DownloadsFlatten.ToList())
 			{
-				if (!FileSystem.FileOrDirectoryExists(download.FileName))
+				if (download.Status == DownloadStatus.Completed && !FileSystem.FileOrDirectoryExists(download.FileName))
 					download.Status = DownloadStatus.FileNotFound;
 			}
 
