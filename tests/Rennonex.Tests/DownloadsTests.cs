@@ -46,7 +46,7 @@ public class DownloadsTests : IClassFixture<AppFactory>
 	private Task<JObject> WaitFor(JObject download, DownloadStatus status, Func<JObject, bool> also = null)
 		=> WaitFor(_client, (string)download["id"], status, also);
 
-	private static async Task<JObject> WaitFor(HttpClient client, string id, DownloadStatus status, Func<JObject, bool> also = null)
+	internal static async Task<JObject> WaitFor(HttpClient client, string id, DownloadStatus status, Func<JObject, bool> also = null)
 	{
 		JObject download = null;
 		for (var stopwatch = Stopwatch.StartNew(); stopwatch.Elapsed < TimeSpan.FromSeconds(60); await Task.Delay(200))
