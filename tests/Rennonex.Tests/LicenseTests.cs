@@ -13,6 +13,9 @@ public class LicenseTests : IClassFixture<AppFactory>
 
 	public LicenseTests(AppFactory factory) => _client = factory.CreateClient();
 
+	/// <summary>What a licence server call answers when the server refuses its health check.</summary>
+	private static readonly string Unavailable = new ServiceUnavailableException(HttpStatusCode.ServiceUnavailable).Message;
+
 	private async Task<JObject> Status() => JObject.Parse(AppFactory.Decode(await _client.GetStringAsync("/License/Status")));
 
 	private async Task<string> Refused(string url)
@@ -35,21 +38,30 @@ public class LicenseTests : IClassFixture<AppFactory>
 	}
 
 	[Fact]
-	public async Task KeysAreRefusedWithTheReasonAndChangeNothing()
+	public async Task ActivateKeyAnswersTheReasonAndChangesNothing()
 	{
-		Assert.NotEmpty(await Refused("/License/ActivateKey?key=ABC"));
-		Assert.NotEmpty(await Refused("/License/ActivateKey?key="));
-		Assert.False((bool)(await Status())["plus"]);
-
-		Assert.Equal(Strings.TrialVersionExpireMessage, await Refused("/License/ActivateTrial?code=TRIAL-123"));
-		Assert.NotEmpty(await Refused("/License/Deactivate"));
-		Assert.Equal(Strings.TrialVersionExpireMessage, await Refused("/License/CheckLicenseStatus"));
+		var before = (await Status()).ToString();
+		Assert.Equal(Unavailable, await Refused("/License/ActivateKey?key=ABC"));
+		Assert.Equal(Unavailable, await Refused("/License/ActivateKey?key="));
+		Assert.Equal(before, (await Status()).ToString());
 	}
+
+	[Fact]
+	public async Task ActivateTrialAnswersThatTheTrialExpired()
+		=> Assert.Equal(Strings.TrialVersionExpireMessage, await Refused("/License/ActivateTrial?code=TRIAL-123"));
+
+	[Fact]
+	public async Task DeactivateAnswersTheReason()
+		=> Assert.Equal(Unavailable, await Refused("/License/Deactivate"));
+
+	[Fact]
+	public async Task CheckLicenseStatusAnswersThatTheTrialExpired()
+		=> Assert.Equal(Strings.TrialVersionExpireMessage, await Refused("/License/CheckLicenseStatus"));
 
 	[Fact]
 	public async Task TrialRequestsAreCheckedThenRefusedByTheServer()
 	{
-		Assert.NotEmpty(await Refused("/License/GenerateTrial?name=Ann&email=ann%40example.com"));
+		Assert.Equal(Unavailable, await Refused("/License/GenerateTrial?name=Ann&email=ann%40example.com"));
 		Assert.Equal(Strings.LicenseNameIsEmpty, await Refused("/License/GenerateTrial?name=&email=ann%40example.com"));
 		Assert.Equal(Strings.LicenseNameIsTooBig, await Refused($"/License/GenerateTrial?name={new string('a', 61)}&email=ann%40example.com"));
 		Assert.Equal(string.Format(Strings.LicenseNotValidEmail, "ann.example.com"), await Refused("/License/GenerateTrial?name=Ann&email=ann.example.com"));
