@@ -1,3 +1,5 @@
+using Rennonex.Download.Engine;
+
 namespace Rennonex
 {
 	public abstract class DownloadTask : IPreservable<IPreserved>
@@ -52,16 +54,16 @@ namespace Rennonex
 		public abstract IPreserved ToPreserved();
 
 		protected void NotifyDownloadStatusChanged(DownloadStatus status)
-			=> DownloadStatusChanged?.Invoke(this, status);
+			=> SafeEvent.Raise(() => DownloadStatusChanged?.Invoke(this, status));
 
 		protected void NotifyDownloadError(Exception error)
-			=> DownloadError?.Invoke(this, error);
+			=> SafeEvent.Raise(() => DownloadError?.Invoke(this, error));
 
 		protected void NotifyDownloadFinished()
-			=> DownloadFinished?.Invoke(this, EventArgs.Empty);
+			=> SafeEvent.Raise(() => DownloadFinished?.Invoke(this, EventArgs.Empty));
 
 		protected void NotifyDownloadProgress(double progress)
-			=> DownloadProgress?.Invoke(this, progress);
+			=> SafeEvent.Raise(() => DownloadProgress?.Invoke(this, progress));
 
 		protected void OnProgressTimerTick(object token) => NotifyDownloadProgress(Progress);
 	}

@@ -60,7 +60,7 @@ namespace Rennonex
 				_work = Task.Run(() => Run(token));
 			}
 
-			SafeEvent.Raise(() => NotifyDownloadStatusChanged(DownloadStatus.Downloading));
+			NotifyDownloadStatusChanged(DownloadStatus.Downloading);
 		}
 
 		public override void Stop() => Halt(DownloadStatus.Canceled);
@@ -86,7 +86,7 @@ namespace Rennonex
 				return;
 
 			Status = status;
-			SafeEvent.Raise(() => NotifyDownloadStatusChanged(status));
+			NotifyDownloadStatusChanged(status);
 		}
 
 		private async Task Run(CancellationToken token)
@@ -115,8 +115,8 @@ namespace Rennonex
 				var error = _error ?? ex;
 				Log.Error($"Download of {FileName} failed: {error.Message}", error);
 				Status = DownloadStatus.Error;
-				SafeEvent.Raise(() => NotifyDownloadStatusChanged(DownloadStatus.Error));
-				SafeEvent.Raise(() => NotifyDownloadError(error));
+				NotifyDownloadStatusChanged(DownloadStatus.Error);
+				NotifyDownloadError(error);
 				return;
 			}
 
@@ -124,8 +124,8 @@ namespace Rennonex
 			_state = DownloaderState.Ended;
 			Progress = 100;
 			Status = DownloadStatus.Completed;
-			SafeEvent.Raise(() => NotifyDownloadStatusChanged(DownloadStatus.Completed));
-			SafeEvent.Raise(NotifyDownloadFinished);
+			NotifyDownloadStatusChanged(DownloadStatus.Completed);
+			NotifyDownloadFinished();
 		}
 
 		/// <summary>True when the file on disk still matches the kept segments, so that only the rest is fetched.</summary>

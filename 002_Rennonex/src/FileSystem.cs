@@ -8,11 +8,11 @@ namespace Rennonex
 
 		public static void AssertFreeSpace(long requiredBytes, string path)
 		{
-			var root = Path.GetPathRoot(Path.GetFullPath(path));
+			var fullPath = Path.GetFullPath(path);
 			var drive = DriveInfo.GetDrives()
-				.Where(d => Path.GetFullPath(path).StartsWith(d.Name, StringComparison.Ordinal))
+				.Where(d => fullPath.StartsWith(d.Name, StringComparison.Ordinal))
 				.OrderByDescending(d => d.Name.Length)
-				.FirstOrDefault() ?? new DriveInfo(root);
+				.FirstOrDefault() ?? new DriveInfo(Path.GetPathRoot(fullPath));
 			if (drive.AvailableFreeSpace < requiredBytes)
 				throw new IOException($"Not enough free space on {drive.Name}: {requiredBytes} bytes are needed, {drive.AvailableFreeSpace} are free.");
 		}

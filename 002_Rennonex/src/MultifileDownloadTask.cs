@@ -57,7 +57,7 @@ namespace Rennonex
 				ProgressTimer.Change(0, ProgressEventInterval * 1000);
 			}
 
-			SafeEvent.Raise(() => NotifyDownloadStatusChanged(DownloadStatus.Downloading));
+			NotifyDownloadStatusChanged(DownloadStatus.Downloading);
 
 			foreach (var download in Downloads)
 				download.Start();
@@ -89,7 +89,7 @@ namespace Rennonex
 				Status = status;
 			}
 
-			SafeEvent.Raise(() => NotifyDownloadStatusChanged(status));
+			NotifyDownloadStatusChanged(status);
 		}
 
 		private void OnPartFinished(object sender, EventArgs e)
@@ -103,8 +103,8 @@ namespace Rennonex
 				Status = DownloadStatus.Completed;
 			}
 
-			SafeEvent.Raise(() => NotifyDownloadStatusChanged(DownloadStatus.Completed));
-			SafeEvent.Raise(NotifyDownloadFinished);
+			NotifyDownloadStatusChanged(DownloadStatus.Completed);
+			NotifyDownloadFinished();
 		}
 
 		private void OnPartError(object sender, Exception error)
@@ -121,8 +121,8 @@ namespace Rennonex
 			foreach (var download in Downloads.Where(d => d != sender))
 				download.Stop();
 
-			SafeEvent.Raise(() => NotifyDownloadStatusChanged(DownloadStatus.Error));
-			SafeEvent.Raise(() => NotifyDownloadError(error));
+			NotifyDownloadStatusChanged(DownloadStatus.Error);
+			NotifyDownloadError(error);
 		}
 
 		public override void FromPreserved(IPreserved preserved)

@@ -53,7 +53,7 @@ namespace Rennonex
 				_work = Task.Run(Record);
 			}
 
-			SafeEvent.Raise(() => NotifyDownloadStatusChanged(DownloadStatus.Recording));
+			NotifyDownloadStatusChanged(DownloadStatus.Recording);
 		}
 
 		public override void Stop()
@@ -103,21 +103,21 @@ namespace Rennonex
 			{
 				FileSystem.DeleteFile(FileName);
 				Status = DownloadStatus.Canceled;
-				SafeEvent.Raise(() => NotifyDownloadStatusChanged(DownloadStatus.Canceled));
+				NotifyDownloadStatusChanged(DownloadStatus.Canceled);
 			}
 			else if (exitCode == 0)
 			{
 				Status = DownloadStatus.Completed;
-				SafeEvent.Raise(() => NotifyDownloadStatusChanged(DownloadStatus.Completed));
-				SafeEvent.Raise(NotifyDownloadFinished);
+				NotifyDownloadStatusChanged(DownloadStatus.Completed);
+				NotifyDownloadFinished();
 			}
 			else
 			{
 				error ??= new FfmpegException(exitCode, _process.ErrorText);
 				Log.Error($"Recording to {FileName} failed: {error.Message}", error);
 				Status = DownloadStatus.Error;
-				SafeEvent.Raise(() => NotifyDownloadStatusChanged(DownloadStatus.Error));
-				SafeEvent.Raise(() => NotifyDownloadError(error));
+				NotifyDownloadStatusChanged(DownloadStatus.Error);
+				NotifyDownloadError(error);
 			}
 		}
 
