@@ -24,15 +24,27 @@ public class ApplicationAndSettingsTests : IClassFixture<AppFactory>
 	[Fact]
 	public async Task SettingsAreSetAndReadBackByType()
 	{
-		await _client.GetStringAsync("/Settings/Set?key=OrderBy&value=title");
-		await _client.GetStringAsync("/Settings/Set?key=Theme&value=2");
-		await _client.GetStringAsync("/Settings/Set?key=EmbedSubtitles&value=true");
+		var keys = new[] { "OrderBy", "Theme", "EmbedSubtitles" };
+		var before = new List<string>();
+		foreach (var key in keys)
+			before.Add(await _client.GetStringAsync("/Settings/Get?key=" + key));
+		try
+		{
+			await _client.GetStringAsync("/Settings/Set?key=OrderBy&value=title");
+			await _client.GetStringAsync("/Settings/Set?key=Theme&value=2");
+			await _client.GetStringAsync("/Settings/Set?key=EmbedSubtitles&value=true");
 
-		Assert.Equal("title", await _client.GetStringAsync("/Settings/Get?key=OrderBy"));
-		Assert.Equal("2", await _client.GetStringAsync("/Settings/Get?key=Theme"));
-		Assert.True(Configuration.GetValue<bool>("EmbedSubtitles"));
-		var all = JObject.Parse(await _client.GetStringAsync("/Settings/Get"));
-		Assert.Equal(2, (int)all["Theme"]);
+			Assert.Equal("title", await _client.GetStringAsync("/Settings/Get?key=OrderBy"));
+			Assert.Equal("2", await _client.GetStringAsync("/Settings/Get?key=Theme"));
+			Assert.True(Configuration.GetValue<bool>("EmbedSubtitles"));
+			var all = JObject.Parse(await _client.GetStringAsync("/Settings/Get"));
+			Assert.Equal(2, (int)all["Theme"]);
+		}
+		finally
+		{
+			for (var i = 0; i < keys.Length; i++)
+				await _client.GetStringAsync($"/Settings/Set?key={keys[i]}&value={Uri.EscapeDataString(before[i])}");
+		}
 	}
 
 	[Fact]

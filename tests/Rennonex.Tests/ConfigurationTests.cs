@@ -18,6 +18,7 @@ public class ConfigurationTests
 	public void EnumsAreStoredAsNumbersAndIgnoredKeysAreNotWritten()
 	{
 		var file = Path.Combine(Application.LocalApplicationDataFolder, "settings.json");
+		var before = Configuration.GetValue<int>("LongConversionAction");
 		Configuration.IgnoredProperties.Add("LongConversionAction");
 		Configuration.SetValue("LongConversionAction", LongConversionOptions.UseWebm, true);
 		Configuration.IgnoredProperties.Remove("LongConversionAction");
@@ -25,6 +26,6 @@ public class ConfigurationTests
 		Assert.Equal(1, Configuration.GetValue<int>("LongConversionAction"));
 		Assert.Equal("1", Configuration.GetValue<string>("LongConversionAction"));
 		Assert.DoesNotContain("LongConversionAction", File.ReadAllText(file));
-		Configuration.SetValue("LongConversionAction", LongConversionOptions.Unset);
+		Configuration.SetValue("LongConversionAction", before);
 	}
 }

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Rennonex.Tests;
 
-/// <summary>The Downloads jobs through the real program against the site stand-in (see /work/notes/sites-ready.md for the ids).</summary>
-public class DownloadsTests : IClassFixture<AppFactory>
+/// <summary>The Downloads jobs through the real program against the site stand-in (the ids are in stubs/sites/catalogue.js).</summary>
+public class DownloadsTests : IClassFixture<AppFactory>, IDisposable
 {
 	private const string SlowVideo = "rnxSlowVid01";
 	private static readonly string Folder = Directory.CreateTempSubdirectory("rennonex-downloads").FullName;
@@ -17,11 +17,20 @@ public class DownloadsTests : IClassFixture<AppFactory>
 
 	private readonly HttpClient _client;
 
+	private readonly string _videoFolderBefore = Configuration.GetValue<string>("VideoDownloadFolder");
+	private readonly string _audioFolderBefore = Configuration.GetValue<string>("AudioDownloadFolder");
+
 	public DownloadsTests(AppFactory factory)
 	{
 		_client = factory.CreateClient();
 		Configuration.SetValue("VideoDownloadFolder", VideoFolder, false);
 		Configuration.SetValue("AudioDownloadFolder", AudioFolder, false);
+	}
+
+	public void Dispose()
+	{
+		Configuration.SetValue("VideoDownloadFolder", _videoFolderBefore, false);
+		Configuration.SetValue("AudioDownloadFolder", _audioFolderBefore, false);
 	}
 
 	private static object Video(string id, DesiredAction action, VideoQuality quality, params string[] subtitleIds)
@@ -37,7 +46,7 @@ public class DownloadsTests : IClassFixture<AppFactory>
 		return JObject.Parse(body);
 	}
 
-	private static async Task<List<JObject>> List(HttpClient client)
+	internal static async Task<List<JObject>> List(HttpClient client)
 	{
 		var downloads = JArray.Parse(AppFactory.Decode(await client.GetStringAsync("/Downloads/Get"))).Cast<JObject>().ToList();
 		return downloads.Concat(downloads.SelectMany(d => d["items"]?.Cast<JObject>() ?? [])).ToList();
@@ -104,8 +113,10 @@ public class DownloadsTests : IClassFixture<AppFactory>
 	[Fact]
 	public async Task ChosenSubtitlesAreEmbeddedOrWrittenBesideTheVideo()
 	{
+		var embed = Configuration.GetValue<bool>("EmbedSubtitles");
 		try
 		{
+			Configuration.SetValue("EmbedSubtitles", false, false);
 			var beside = await WaitFor(await New(Video("rnxVideo001", DesiredAction.DownloadMp4, VideoQuality._144p, ".en")), DownloadStatus.Completed);
 			var srt = Path.ChangeExtension((string)beside["fileName"], "en.srt");
 			Assert.Contains("Welcome to the test pattern tour", File.ReadAllText(srt));
@@ -116,7 +127,7 @@ public class DownloadsTests : IClassFixture<AppFactory>
 		}
 		finally
 		{
-			Configuration.SetValue("EmbedSubtitles", false, false);
+			Configuration.SetValue("EmbedSubtitles", embed, false);
 		}
 	}
 
@@ -230,6 +241,7 @@ public class DownloadsTests : IClassFixture<AppFactory>
 	[Fact]
 	public async Task DownloadsBeyondMaxSimultaneousDownloadsWaitTheirTurn()
 	{
+		var limit = Configuration.GetValue<int>("MaxSimultaneousDownloads");
 		Configuration.SetValue("MaxSimultaneousDownloads", 1, false);
 		try
 		{
@@ -242,7 +254,7 @@ public class DownloadsTests : IClassFixture<AppFactory>
 		}
 		finally
 		{
-			Configuration.SetValue("MaxSimultaneousDownloads", 3, false);
+			Configuration.SetValue("MaxSimultaneousDownloads", limit, false);
 		}
 	}
 

@@ -15,13 +15,15 @@ public class ElectronTests : IClassFixture<ElectronHost>
 
 	private HttpClient Client => _host.Client;
 
-	private async Task<HttpResponseMessage> New(string id, DesiredAction action, VideoQuality quality)
+	/// <summary>A single video, or with playlistItems the playlist or channel's chosen items.</summary>
+	private async Task<HttpResponseMessage> New(string id, DesiredAction action, VideoQuality quality, params string[] playlistItems)
 		=> await Client.PostAsync("/Downloads/New", new StringContent(JsonConvert.SerializeObject(
-			new { id, type = 0, action = (int)action, aq = 128, vq = (int)quality, folder = _host.DataFolder }), Encoding.UTF8, "application/json"));
+			new { id, type = playlistItems.Length > 0 ? (int)MediaType.Playlist : 0, action = (int)action, aq = 128, vq = (int)quality, folder = _host.DataFolder, playlistItems }),
+			Encoding.UTF8, "application/json"));
 
-	private async Task<JObject> Added(string id, DesiredAction action, VideoQuality quality)
+	private async Task<JObject> Added(string id, DesiredAction action, VideoQuality quality, params string[] playlistItems)
 	{
-		var response = await New(id, action, quality);
+		var response = await New(id, action, quality, playlistItems);
 		var body = AppFactory.Decode(await response.Content.ReadAsStringAsync());
 		Assert.True(response.StatusCode == HttpStatusCode.OK, body);
 		return JObject.Parse(body);
@@ -65,20 +67,35 @@ public class ElectronTests : IClassFixture<ElectronHost>
 		Assert.NotNull(await Logged("clipboard.writeText", () => (string)download["sourceUrl"]));
 	}
 
+	/// <summary>rnxVideo002's best mp4 is 360p: at 720p a playlist item asks, a single video takes WebM.</summary>
 	[Fact]
 	public async Task ALongConversionIsAskedAndEachAnswerIsFollowed()
 	{
-		_host.AnswerMessageBox(2, false);
-		Assert.Equal(HttpStatusCode.NoContent, (await New("rnxVideo002", DesiredAction.DownloadMp4, VideoQuality._720p)).StatusCode);
-
-		_host.AnswerMessageBox(1, false);
+		const string playlist = "PLrnxSamplePicks00000000000000001";
 		Assert.Equal("webm", (string)(await Added("rnxVideo002", DesiredAction.DownloadMp4, VideoQuality._720p))["fileType"]);
-		await Client.GetAsync($"/Settings/Set?key=LongConversionAction&value={(int)LongConversionOptions.Unset}");
+		Assert.DoesNotContain(_host.Log, line => line.StartsWith("[electron-host] dialog.showMessageBox"));
 
-		_host.AnswerMessageBox(0, true);
-		var converted = await Completed(await Added("rnxVideo002", DesiredAction.DownloadMp4, VideoQuality._720p));
-		Assert.EndsWith(".mp4", (string)converted["fileName"]);
-		Assert.Equal("0", await Client.GetStringAsync("/Settings/Get?key=LongConversionAction"));
-		Assert.Equal(3, _host.Log.Count(line => line.StartsWith("[electron-host] dialog.showMessageBox")));
+		try
+		{
+			_host.AnswerMessageBox(2, false);
+			var listed = (await DownloadsTests.List(Client)).Count;
+			Assert.Equal(HttpStatusCode.NoContent, (await New(playlist, DesiredAction.DownloadMp4, VideoQuality._720p, "rnxVideo002")).StatusCode);
+			Assert.Equal(listed, (await DownloadsTests.List(Client)).Count);
+
+			_host.AnswerMessageBox(1, false);
+			var item = (await Added(playlist, DesiredAction.DownloadMp4, VideoQuality._720p, "rnxVideo002"))["items"]!.Single();
+			Assert.Equal("webm", (string)item["fileType"]);
+			await Client.GetAsync($"/Settings/Set?key=LongConversionAction&value={(int)LongConversionOptions.Unset}");
+
+			_host.AnswerMessageBox(0, true);
+			var converted = await Completed(await Added(playlist, DesiredAction.DownloadMp4, VideoQuality._720p, "rnxVideo002"));
+			Assert.EndsWith(".mp4", (string)converted["items"]!.Single()["fileName"]);
+			Assert.Equal("0", await Client.GetStringAsync("/Settings/Get?key=LongConversionAction"));
+			Assert.Equal(3, _host.Log.Count(line => line.StartsWith("[electron-host] dialog.showMessageBox")));
+		}
+		finally
+		{
+			await Client.GetAsync($"/Settings/Set?key=LongConversionAction&value={(int)LongConversionOptions.Unset}");
+		}
 	}
 }

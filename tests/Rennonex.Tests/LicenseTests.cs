@@ -71,6 +71,7 @@ public class LicenseTests : IClassFixture<AppFactory>
 	public async Task AnUnlicensedUserMeetsTheDailyQuota()
 	{
 		var quota = typeof(DownloadManager).GetProperty(nameof(DownloadManager.VideosDailyQuota))!;
+		var downloaded = Configuration.GetValue<int>("VideosDownloaded");
 		quota.SetValue(null, 1);
 		Configuration.SetValue("VideosDownloaded", 1, false);
 		try
@@ -85,7 +86,7 @@ public class LicenseTests : IClassFixture<AppFactory>
 		finally
 		{
 			quota.SetValue(null, 0);
-			Configuration.SetValue("VideosDownloaded", 0, false);
+			Configuration.SetValue("VideosDownloaded", downloaded, false);
 		}
 	}
 }

@@ -51,7 +51,7 @@ namespace Rennonex.Model
 
                     if (mediaLink.As<VideoLink>().StreamQuality < downloadRequest.VideoQuality)
                     {
-                        var choice = (LongConversionOptions)Configuration.GetValue<int>("LongConversionAction");
+                        var choice = (LongConversionOptions)(parent != null ? Configuration.GetValue<int>("LongConversionAction") : 1);
 
                         if (choice == LongConversionOptions.Unset)
                         {
