@@ -24,15 +24,13 @@ public class ApplicationAndSettingsTests : IClassFixture<AppFactory>
 	[Fact]
 	public async Task SettingsAreSetAndReadBackByType()
 	{
-		var keys = new[] { "OrderBy", "Theme", "EmbedSubtitles" };
-		var before = new List<string>();
-		foreach (var key in keys)
-			before.Add(await _client.GetStringAsync("/Settings/Get?key=" + key));
+		var changes = new[] { (key: "OrderBy", value: "title"), (key: "Theme", value: "2"), (key: "EmbedSubtitles", value: "true") };
+		var before = await Task.WhenAll(changes.Select(change => _client.GetStringAsync("/Settings/Get?key=" + change.key)));
+		Task<string> Set(string key, string value) => _client.GetStringAsync($"/Settings/Set?key={key}&value={Uri.EscapeDataString(value)}");
 		try
 		{
-			await _client.GetStringAsync("/Settings/Set?key=OrderBy&value=title");
-			await _client.GetStringAsync("/Settings/Set?key=Theme&value=2");
-			await _client.GetStringAsync("/Settings/Set?key=EmbedSubtitles&value=true");
+			foreach (var (key, value) in changes)
+				await Set(key, value);
 
 			Assert.Equal("title", await _client.GetStringAsync("/Settings/Get?key=OrderBy"));
 			Assert.Equal("2", await _client.GetStringAsync("/Settings/Get?key=Theme"));
@@ -42,8 +40,8 @@ public class ApplicationAndSettingsTests : IClassFixture<AppFactory>
 		}
 		finally
 		{
-			for (var i = 0; i < keys.Length; i++)
-				await _client.GetStringAsync($"/Settings/Set?key={keys[i]}&value={Uri.EscapeDataString(before[i])}");
+			for (var i = 0; i < changes.Length; i++)
+				await Set(changes[i].key, before[i]);
 		}
 	}
 

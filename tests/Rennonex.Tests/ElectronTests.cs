@@ -29,6 +29,8 @@ public class ElectronTests : IClassFixture<ElectronHost>
 		return JObject.Parse(body);
 	}
 
+	private int MessageBoxes => _host.Log.Count(line => line.StartsWith("[electron-host] dialog.showMessageBox"));
+
 	private Task<JObject> Completed(JObject download) => DownloadsTests.WaitFor(Client, (string)download["id"], DownloadStatus.Completed);
 
 	/// <summary>The host's log line for the request (its details may follow), waiting a little for it.</summary>
@@ -73,7 +75,7 @@ public class ElectronTests : IClassFixture<ElectronHost>
 	{
 		const string playlist = "PLrnxSamplePicks00000000000000001";
 		Assert.Equal("webm", (string)(await Added("rnxVideo002", DesiredAction.DownloadMp4, VideoQuality._720p))["fileType"]);
-		Assert.DoesNotContain(_host.Log, line => line.StartsWith("[electron-host] dialog.showMessageBox"));
+		Assert.Equal(0, MessageBoxes);
 
 		try
 		{
@@ -91,7 +93,7 @@ public class ElectronTests : IClassFixture<ElectronHost>
 			var converted = await Completed(await Added(playlist, DesiredAction.DownloadMp4, VideoQuality._720p, "rnxVideo002"));
 			Assert.EndsWith(".mp4", (string)converted["items"]!.Single()["fileName"]);
 			Assert.Equal("0", await Client.GetStringAsync("/Settings/Get?key=LongConversionAction"));
-			Assert.Equal(3, _host.Log.Count(line => line.StartsWith("[electron-host] dialog.showMessageBox")));
+			Assert.Equal(3, MessageBoxes);
 		}
 		finally
 		{
