@@ -35,7 +35,7 @@ public class DownloadsController : ControllerBase {
 			};
 			MediaInfo mediaInfo = null;
 			Exception error = null;
-			var waitHandle = new ManualResetEvent(false);
+			using var waitHandle = new ManualResetEvent(false);
 			YouTubeManager.ReceiveMediaInfo(requestDownloadObject.MediaId,requestDownloadObject.MediaType,(mediaInfoReceived,errorReceived) => {
 				mediaInfo = mediaInfoReceived;
 				error = errorReceived;

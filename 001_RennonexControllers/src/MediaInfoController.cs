@@ -17,7 +17,7 @@ public class MediaInfoController : Controller
     {
         MediaInfo info = null;
         Exception error = null;
-        var waitHandle = new ManualResetEvent(false);
+        using var waitHandle = new ManualResetEvent(false);
 
         YouTubeManager.ReceiveMediaInfo((infoReceived, errorReceived) =>
         {
@@ -88,7 +88,7 @@ public class MediaInfoController : Controller
         {
             MediaInfo info = null;
             Exception error = null;
-            var waitHandle = new ManualResetEvent(false);
+            using var waitHandle = new ManualResetEvent(false);
             YouTubeUrl parsedUrl = YouTubeUrl.Parse(url.UrlDecode());
 
             if(ignorePlaylist != null)
@@ -102,6 +102,9 @@ public class MediaInfoController : Controller
             });
 
             waitHandle.WaitOne();
+
+            if (info == null && error == null)
+                return NoContent();
 
             if (error != null)
             {

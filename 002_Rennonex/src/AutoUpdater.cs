@@ -81,6 +81,8 @@ namespace Rennonex
 
       webClient.DownloadFileCompleted += (sender, args) =>
       {
+        webClient.Dispose();
+
         if (args.Error != null)
         {
           Error?.Invoke(args.Error);
@@ -101,6 +103,7 @@ namespace Rennonex
       }
       catch (Exception e)
       {
+        webClient.Dispose();
         Error?.Invoke(e);
       }
     }

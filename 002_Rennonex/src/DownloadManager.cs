@@ -170,7 +170,7 @@ namespace Rennonex
 					.ToList();
 
 				var conflicts = existingFilenames
-					.Where(name => filename.Equals(FileSystem.GetNameWithoutIndex(filename)))
+					.Where(name => filename.Equals(FileSystem.GetNameWithoutIndex(name)))
 					.Distinct()
 					.ToList();
 

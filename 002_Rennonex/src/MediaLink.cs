@@ -94,8 +94,9 @@ public abstract class MediaLink : IPreservable<IPreserved>
                         }
                         var resus = ytdlpWrapperRaw.Output.ToString();
                         var massive = resus.Trim().Split("\n");
-                        var fine = massive[^2];
-                        var result = $"format_id: {itagVideo} | {fine}";
+                        var fine = massive[^2].Split(' ')[0];
+                        ytdlpWrapperRaw.ExecuteSync($"-g -f {fine} {sourceUrl}");
+                        var result = $"format_id: {itagVideo} | {ytdlpWrapperRaw.Output.ToString()}";
                         res.Add(result);
                         fallbackUsed = true;
                         break;
@@ -140,7 +141,7 @@ public abstract class MediaLink : IPreservable<IPreserved>
                         var keywords = new[] { itagAudio.Value.ToString(), "(default)" };
                         var filteredLines = lines.Where(line => keywords.All(word => line.Contains(word, StringComparison.OrdinalIgnoreCase))).ToArray();
                         var line = filteredLines.FirstOrDefault(x => Regex.IsMatch(x, $@"^{itagAudio}-\d+"));
-                        var fine = line.Split(' ')[0];
+                        var fine = line?.Split(' ')[0] ?? itagAudio.ToString();
                         while (true)
                         {
                             ytdlpWrapperRaw.ExecuteSync(
@@ -356,7 +357,7 @@ public abstract class MediaLink : IPreservable<IPreserved>
 
             provider.ReceiveMediaInfo(YouTubeUrl.Parse(sourceUrl));
 
-            provider.WaitHandle.WaitOne(TimeSpan.FromSeconds(30));
+            provider.WaitHandle.WaitOne();
         }
         else
         {

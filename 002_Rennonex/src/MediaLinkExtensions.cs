@@ -100,12 +100,12 @@ namespace Rennonex
                 .ToList();
 
             var matchLink = audioLinks.Where(l => !l.IsFromAdaptiveMap).FirstOrDefault(l =>
-                l.StreamQuality <= preferredQuality && l.AudioTrackId == selectedAudioTrackId);
+                l.StreamQuality <= preferredQuality && IsSelectedTrackAudio(selectedAudioTrackId, l.AudioTrackId));
             if (matchLink is not null)
                 return matchLink;
 
             var match = audioLinks.FirstOrDefault(l =>
-                l.StreamQuality <= preferredQuality && l.AudioTrackId == selectedAudioTrackId);
+                l.StreamQuality <= preferredQuality && IsSelectedTrackAudio(selectedAudioTrackId, l.AudioTrackId));
             if (match is not null)
                 return match;
 

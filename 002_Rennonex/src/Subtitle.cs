@@ -58,8 +58,9 @@ namespace Rennonex
                     File.WriteAllText(SrtFilename, srtText, Encoding.UTF8);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error($"Subtitle {LanguageCode} could not be downloaded: {ex.Message}", ex);
             }
         }
 

@@ -9,7 +9,7 @@ public class WebmConversionProfile : FfmpegConversionProfile
 	public override string GetFfmpegCommandArgs()
 	{
 		var args = string.Format(SoftwareArgs
-			, Input.Count > 1 ? Input.Aggregate((result, input) => "-i \"" + input + "\" " + result) : "-i \"" + Input[0] + "\""
+			, Input.Count > 1 ? string.Join(" ", Input.Select(input => "-i \"" + input + "\"")) : "-i \"" + Input[0] + "\""
 			, VideoScaleCommandArg, OutputFileName
 		);
 

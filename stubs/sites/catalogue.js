@@ -71,6 +71,9 @@ const VIDEOS = [
 const PLAYLISTS = [
 	{ id: 'PLrnxSamplePicks00000000000000001', channel: 'samplestudio', title: 'Sample Studio picks', views: 311,
 		description: 'Three clips from Sample Studio.', videos: ['rnxVideo001', 'rnxVideo002', 'rnxVideo003'] },
+	// Holds one video twice, as a list may.
+	{ id: 'PLrnxNightTwice000000000000000002', channel: 'nightsky', title: 'Night sky twice over', views: 58,
+		description: 'The timelapse twice, then the harbour.', videos: ['rnxVideo004', 'rnxVideo004', 'rnxSlowVid01'] },
 ];
 
 function ffmpeg(args) {

@@ -62,6 +62,14 @@ public class DownloadRulesTests
 		var vorbis = VideoDownload.Construct(Video(), Request(DesiredAction.ExtractVorbis));
 		Assert.Equal((243, "ogg"), (vorbis.MediaLink.Itag, vorbis.FileType));
 
+		// the audio track: none chosen while the links carry ids, or one chosen while they carry none
+		var tracks = Video();
+		tracks.Links.OfType<AudioLink>().ToList().ForEach(audio => audio.AudioTrackId = "en.4");
+		Assert.Equal(140, VideoDownload.Construct(tracks, Request(DesiredAction.ExtractMp3, aq: AudioQuality._128kbps)).MediaLink.Itag);
+		var chosen = Request(DesiredAction.ExtractMp3, aq: AudioQuality._128kbps);
+		chosen.AudioTrackId = "en.4";
+		Assert.Equal(140, VideoDownload.Construct(Video(), chosen).MediaLink.Itag);
+
 		var avi = VideoDownload.Construct(Video(), Request(DesiredAction.DownloadAndConvertToAvi, VideoQuality._360p));
 		Assert.Equal(VideoQuality._360p, ((VideoLink)avi.MediaLink).StreamQuality);
 		Assert.Equal(360, Assert.IsType<AviConversionProfile>(avi.ConversionProfile).VideoScale);
@@ -79,6 +87,12 @@ public class DownloadRulesTests
 
 		var avi = new AviConversionProfile { VideoScale = 480, Input = { "in.mp4" }, OutputFileName = "out.avi" };
 		Assert.Contains("-c:v mpeg4 -q:v 2 -c:a libmp3lame -vf scale=-2:480 \"out.avi\"", avi.GetFfmpegCommandArgs());
+
+		// every input of a two-input conversion is given to ffmpeg as an input
+		var vorbis = new VorbisConversionProfile { Input = { "v.webm", "a.webm" }, OutputFileName = "out.ogg" };
+		Assert.StartsWith("-hide_banner -i \"v.webm\" -i \"a.webm\" -acodec libvorbis", vorbis.GetFfmpegCommandArgs());
+		var webm = new WebmConversionProfile { Input = { "v.mp4", "a.m4a" }, OutputFileName = "out.webm" };
+		Assert.StartsWith("-hide_banner -y -i \"v.mp4\" -i \"a.m4a\" -c:v libvpx", webm.GetFfmpegCommandArgs());
 
 		var merge = new MergeConversionProfile { Input = { "v.webm", "a.webm" }, OutputFileName = "out.webm", Subtitles = new List<Subtitle>() };
 		Assert.Equal("-hide_banner -y -i \"v.webm\" -i \"a.webm\" -map 0 -map 1 -c copy -c:s webvtt \"out.webm\"", merge.GetFfmpegCommandArgs());

@@ -120,6 +120,8 @@ public class DownloadsTests : IClassFixture<AppFactory>, IDisposable
 			var beside = await WaitFor(await New(Video("rnxVideo001", DesiredAction.DownloadMp4, VideoQuality._144p, ".en")), DownloadStatus.Completed);
 			var srt = Path.ChangeExtension((string)beside["fileName"], "en.srt");
 			Assert.Contains("Welcome to the test pattern tour", File.ReadAllText(srt));
+			var converted = await WaitFor(await New(Video("rnxVideo001", DesiredAction.DownloadAndConvertToAvi, VideoQuality._144p, ".de")), DownloadStatus.Completed);
+			Assert.Contains("Willkommen zur Testbild-Tour", File.ReadAllText(Path.ChangeExtension((string)converted["fileName"], "de.srt")));
 
 			Configuration.SetValue("EmbedSubtitles", true, false);
 			var embedded = await WaitFor(await New(Video("rnxVideo001", DesiredAction.DownloadMp4, VideoQuality._144p, ".en", ".de")), DownloadStatus.Completed);

@@ -43,6 +43,9 @@ public class MediaInfoTests : IClassFixture<AppFactory>
 
 		Assert.Equal((Playlist, (int)MediaType.Playlist), ((string)playlist["id"], (int)playlist["mediaType"]));
 		Assert.Equal(["rnxVideo001", "rnxVideo002", "rnxVideo003"], Ids(playlist["items"]));
+
+		var twice = await GetByUrl(Site + "/playlist?list=PLrnxNightTwice000000000000000002");
+		Assert.Equal(["rnxVideo004", "rnxVideo004", "rnxSlowVid01"], Ids(twice["items"]));
 	}
 
 	[Fact]

@@ -138,6 +138,12 @@ namespace Rennonex.Model
             if (!Items.All(download => download.Status == DownloadStatus.Completed || download.Status == DownloadStatus.Error))
                 return;
 
+            if (Items.Any(download => download.Status == DownloadStatus.Error))
+            {
+                OnItemDownloadError(sender, args.Error);
+                return;
+            }
+
             Status = DownloadStatus.Completed;
             Progress = 100;
 

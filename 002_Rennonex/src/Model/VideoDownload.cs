@@ -189,6 +189,7 @@ namespace Rennonex.Model
 
                         if (mediaLink is not null)
                         {
+                            mediaLink.AudioTrackId = downloadRequest.AudioTrackId;
                             mediaLink.As<VideoLink>().Width = 0;
                             mediaLink.As<VideoLink>().Height = 0;
                         }
@@ -417,7 +418,7 @@ namespace Rennonex.Model
                 bool embedSubtitles = Configuration.GetValue<bool>("EmbedSubtitles");
                 foreach (var subtitle in Subtitles)
                 {
-                    subtitle.Download(FileName, embedSubtitles);
+                    subtitle.Download(GetOutputFileName(), embedSubtitles);
                 }
             });
         }
@@ -443,7 +444,7 @@ namespace Rennonex.Model
         public override void Stop()
         {
             if (Status == DownloadStatus.Downloading || Status == DownloadStatus.Recording) DownloadTask.Stop();
-            if (Status == DownloadStatus.Converting) ConversionTask.Cancel();
+            if (Status == DownloadStatus.Converting || Status == DownloadStatus.Merging) ConversionTask.Cancel();
         }
 
 

@@ -611,8 +611,8 @@ public class YouTubeDownloadProvider : DownloadProvider
                         if (!isUrlValid) subtiteBaseUrl = string.Format("https://www.youtube.com{0}", subtiteBaseUrl);
 
                         if (!subtiteBaseUrl.Contains("fmt=")) subtiteBaseUrl += "&fmt=srv3"; //Adding &fmt=srv3 for *.ytt type subtitle - new format
-                        var fmt = Regex.Match(subtiteBaseUrl, @"fmt=(?<format>.*)").Groups["format"].Value;
-                        if (fmt != "srv3") Regex.Replace(subtiteBaseUrl, @"fmt=(?<format>.*)", "fmt=srv3");
+                        var fmt = Regex.Match(subtiteBaseUrl, @"fmt=(?<format>[^&]*)").Groups["format"].Value;
+                        if (fmt != "srv3") subtiteBaseUrl = Regex.Replace(subtiteBaseUrl, @"fmt=(?<format>[^&]*)", "fmt=srv3");
 
                         var subtitle = new Subtitle(subtiteBaseUrl, track["languageCode"].Value<string>(), track["vssId"].Value<string>());
                         // Prefers the first "text" descendant anywhere in the track entry, then
@@ -761,7 +761,7 @@ public class YouTubeDownloadProvider : DownloadProvider
         }
 
         videoInfo.Title = videoData["metadata"]["title"].ToString();
-        videoInfo.Description = videoData["metaData"]?["description"]?.Value<string>();
+        videoInfo.Description = videoData["metadata"]?["description"]?.Value<string>();
 
         var videoLinksCount = videoData["streams"]["videos"].Children().Count();
 
@@ -875,8 +875,8 @@ public class YouTubeDownloadProvider : DownloadProvider
                 if (!isUrlValid) subtiteBaseUrl = string.Format("https://www.youtube.com{0}", subtiteBaseUrl);
 
                 if (!subtiteBaseUrl.Contains("fmt=")) subtiteBaseUrl += "&fmt=srv3"; //Adding &fmt=srv3 for *.ytt type subtitle - new format
-                var fmt = Regex.Match(subtiteBaseUrl, @"fmt=(?<format>.*)").Groups["format"].Value;
-                if (fmt != "srv3") Regex.Replace(subtiteBaseUrl, @"fmt=(?<format>.*)", "fmt=srv3");
+                var fmt = Regex.Match(subtiteBaseUrl, @"fmt=(?<format>[^&]*)").Groups["format"].Value;
+                if (fmt != "srv3") subtiteBaseUrl = Regex.Replace(subtiteBaseUrl, @"fmt=(?<format>[^&]*)", "fmt=srv3");
 
                 // The language code fills both the code and the id argument, because this response
                 // has no separate track id.
@@ -1239,13 +1239,11 @@ public class YouTubeDownloadProvider : DownloadProvider
             waitHandle.Wait();
             if (playlistRenderer?.Count > 0)
             {
-                // ToDictionary throws on a repeated videoId, and int.Parse throws on a missing
-                // index. Either exception reaches the outer catch, which reloads the playlist
-                // through the fallback.
-                var indexMap = playlistRenderer.ToDictionary(
-                     d => d["videoId"],
-                     d => int.Parse(d["index"])
-                 );
+                // A repeated videoId keeps its first index, and an entry without an index adds
+                // none.
+                var indexMap = new Dictionary<string, int>();
+                foreach (var d in playlistRenderer)
+                    if (int.TryParse(d["index"], out int entryIndex)) indexMap.TryAdd(d["videoId"], entryIndex);
                 // Videos without a known index get int.MaxValue and go last in completion order,
                 // since OrderBy is stable. For example, indexes a:0, b:1 turn results [c, b, a]
                 // into [a, b, c].
@@ -1855,7 +1853,7 @@ public class YouTubeDownloadProvider : DownloadProvider
             channel.Thumbnail = new Thumbnail(channelData["thumbnailUrl"].Value<string>(), 0, 0);
             channel.Id = channelData["channelId"].Value<string>();
             channelInfo.Title = channelData["title"].Value<string>();
-            channelInfo.Description = channelData["title"]?.Value<string>();
+            channelInfo.Description = channelData["description"]?.Value<string>();
             channelInfo.Thumbnails.Add(new Thumbnail(channelData["thumbnailUrl"].Value<string>(), 0, 0));
             channelInfo.Owner = channel;
             var videos = new List<string>();
