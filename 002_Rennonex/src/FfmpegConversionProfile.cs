@@ -9,6 +9,7 @@ namespace Rennonex
 		public int VideoScale { get; set; }
 		protected string AudioBitRateCommandArg => AudioBitRate > 0 ? $"-b:a {AudioBitRate}k" : string.Empty;
 		protected string VideoScaleCommandArg => VideoScale > 0 ? $"-vf scale=-2:{VideoScale}" : string.Empty;
+		protected static string InputCommandArgs(IEnumerable<string> inputs) => string.Join(" ", inputs.Select(input => $"-i \"{input}\""));
 		public abstract string FormatName { get; }
 		public abstract string GetFfmpegCommandArgs();
 

@@ -20,7 +20,7 @@ namespace Rennonex
 				.ToList();
 			var inputs = Input.Concat(subtitles.Select(s => s.file)).ToList();
 
-			var args = "-hide_banner -y " + string.Join(" ", inputs.Select(input => $"-i \"{input}\""));
+			var args = "-hide_banner -y " + InputCommandArgs(inputs);
 			args += " " + string.Join(" ", inputs.Select((_, i) => $"-map {i}"));
 			args += " -c copy -c:s " + GetSubtitleCodec();
 			args += string.Concat(subtitles.Select((s, i) => $" -metadata:s:s:{i} language={GetLanguage(s.subtitle.LanguageCode)}"));

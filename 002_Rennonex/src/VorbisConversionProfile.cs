@@ -8,7 +8,7 @@ public class VorbisConversionProfile : FfmpegConversionProfile
 
 	public override string GetFfmpegCommandArgs()
 		=> string.Format(SoftwareArgs
-			, Input.Count > 1 ? string.Join(" ", Input.Select(input => "-i \"" + input + "\"")) : "-i \"" + Input[0] + "\""
+			, InputCommandArgs(Input)
 			, AudioBitRateCommandArg, OutputFileName
 		);
 }

@@ -9,7 +9,7 @@ public class WebmConversionProfile : FfmpegConversionProfile
 	public override string GetFfmpegCommandArgs()
 	{
 		var args = string.Format(SoftwareArgs
-			, Input.Count > 1 ? string.Join(" ", Input.Select(input => "-i \"" + input + "\"")) : "-i \"" + Input[0] + "\""
+			, InputCommandArgs(Input)
 			, VideoScaleCommandArg, OutputFileName
 		);
 
