@@ -39,7 +39,8 @@ namespace Rennonex
     {
       try
       {
-        var json = new HttpClient().GetStringAsync(versionsUrl).Result;
+        using var client = new HttpClient();
+        var json = client.GetStringAsync(versionsUrl).Result;
 
         var versions = JArray.Parse(json);
 

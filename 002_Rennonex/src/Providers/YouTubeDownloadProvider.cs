@@ -272,10 +272,10 @@ public class YouTubeDownloadProvider : DownloadProvider
     /// <summary>
     /// Builds the result in two stages over the same VideoInfo: first the POSTed player response,
     /// then the player response embedded in the page. The second stage only fills fields the first
-    /// left empty and adds links with new itags. If no links result, the command-line wrapper is
-    /// tried. An exception while parsing also leads to the command-line wrapper, and if that fails
-    /// with anything but a ProviderException, the embedded-player path at the end runs as a last
-    /// resort.
+    /// left empty and adds links with new itags, or audio links of a new track. If no links result,
+    /// the command-line wrapper is tried. An exception while parsing also leads to the command-line
+    /// wrapper, and if that fails with anything but a ProviderException, the embedded-player path at
+    /// the end runs as a last resort.
     /// </summary>
     private VideoInfo HandleSingleVideo(YouTubeUrl url, string pageData, Dictionary<string, string> cookieHeader)
     {
@@ -366,11 +366,10 @@ public class YouTubeDownloadProvider : DownloadProvider
                 Log.Warning("Stage 1 parsing failed");
 
             var embeddedPlayerResponse = StringExtensions.JustAfter(pageData, "var ytInitialPlayerResponse = ", "}}};");
-            // Braces are re-appended only when the marker was found. When it is absent, the empty
-            // value reaches JObject.Parse inside the call below, which throws. The catch then
-            // takes the command-line path even if stage 1 already produced links.
+            // Braces are re-appended only when the marker was found. When it is absent, stage 2 is
+            // skipped and counted as failed, so links from stage 1 are kept.
             if (embeddedPlayerResponse.NotNullOrEmpty()) embeddedPlayerResponse += "}}}";
-            if (!HandleSingleVideoFromPlayerConfig(pageData, ref videoInfo, embeddedPlayerResponse))
+            if (embeddedPlayerResponse.IsNullOrEmpty() || !HandleSingleVideoFromPlayerConfig(pageData, ref videoInfo, embeddedPlayerResponse))
                 Log.Warning("Stage 2 parsing failed");
 
             // Links from either stage are enough to return. Only an empty list leads on to the
@@ -646,12 +645,12 @@ public class YouTubeDownloadProvider : DownloadProvider
             if (links.Count <= 0) return false;
             foreach (var link in links)
             {
-                // Skips an incoming link when an existing link has the same itag and the incoming
-                // one is not audio. Video itags therefore appear once, while audio links sharing
+                // Skips an incoming link when an existing link has the same itag and, for audio,
+                // the same track id. Video itags therefore appear once, while audio links sharing
                 // an itag, such as one per language track, are all kept. For example, stage 2's
-                // itag 18 is dropped if stage 1 added 18, but two itag-140 audio links both
-                // remain.
-                if (videoInfo.Links.Any(l => l.Itag == link.Itag && !link.IsAudioLink)) continue;
+                // itag 18 is dropped if stage 1 added 18, and so is a second itag-140 audio link
+                // of the same track, but itag-140 links of two tracks both remain.
+                if (videoInfo.Links.Any(l => l.Itag == link.Itag && (!link.IsAudioLink || l.AudioTrackId == link.AudioTrackId))) continue;
                 videoInfo.Links.Add(link);
             }
             return true;
