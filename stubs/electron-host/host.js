@@ -11,7 +11,7 @@
 // (default /tmp/electron-host.log, emptied at start); other bridge events are logged as unhandled.
 //
 //   node stubs/electron-host/host.js [-- command args…]
-// starts `dotnet run --project 001_RennonexControllers` from the repo (or the command given) with
+// starts `dotnet run --project RennonexControllers` from the repo (or the command given) with
 // the two port arguments added, relays its output and exits with its exit code.
 //   ELECTRON_HOST_PORT (8000), ELECTRON_HOST_WEBPORT (8001)    socket and web port; 0 picks a free one
 //   ELECTRON_HOST_NO_START=1              start nothing: wait for a program started with the port arguments
@@ -132,7 +132,7 @@ async function main() {
 	const given = process.argv.indexOf('--');
 	const [cmd, ...cmdArgs] = given >= 0 && process.argv.length > given + 1
 		? process.argv.slice(given + 1)
-		: ['dotnet', 'run', '--project', '001_RennonexControllers', '--'];
+		: ['dotnet', 'run', '--project', 'RennonexControllers', '--'];
 	log('start', [cmd, ...cmdArgs, ...portArgs].join(' '));
 	// Its own process group, so that stopping the host stops the program and whatever it started.
 	const child = spawn(cmd, [...cmdArgs, ...portArgs], { cwd: REPO, stdio: ['ignore', 'inherit', 'inherit'], detached: true });

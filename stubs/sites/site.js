@@ -1,4 +1,4 @@
-// Stands in for: the video site the provider (002_Rennonex/src/Providers/YouTubeDownloadProvider.cs)
+// Stands in for: the video site the provider (Rennonex/src/Providers/YouTubeDownloadProvider.cs)
 // and the search classes read, on www.youtube.com and youtube.com, and its media host
 // (stream.example: stream bytes, live HLS, images). Every page and answer is computed from the
 // catalogue of catalogue.js. Shapes follow site-standin.md of the notes beside the repository
