@@ -31,11 +31,11 @@ public abstract class MediaLink : IPreservable<IPreserved>
             !string.IsNullOrEmpty(itagAudio.ToString()))
         {
             YtdlpWrapperRaw ytdlpWrapperRaw;
-            var res = new List<string>();
+            var formatUrls = new List<string>();
             while (true)
             {
                 ytdlpWrapperRaw = new YtdlpWrapperRaw();
-                res = new List<string>();
+                formatUrls = new List<string>();
                 ytdlpWrapperRaw.ExecuteSync(
                     $"--print \"format_id: %(format_id)s | %(url)s\" -f {itagVideo},{itagAudio}  {sourceUrl}");
                 if (ytdlpWrapperRaw.Error.ToString().Contains("ERROR"))
@@ -55,7 +55,7 @@ public abstract class MediaLink : IPreservable<IPreserved>
                 break;
             }
             var input = ytdlpWrapperRaw.Output.ToString();
-            res = input.Trim(' ', '\n', '\r').Split('\n').ToList();
+            formatUrls = input.Trim(' ', '\n', '\r').Split('\n').ToList();
             if (!input.Contains($"format_id: {itagVideo}"))
             {
                 counter = 0;
@@ -92,12 +92,12 @@ public abstract class MediaLink : IPreservable<IPreserved>
 
                             break;
                         }
-                        var resus = ytdlpWrapperRaw.Output.ToString();
-                        var massive = resus.Trim().Split("\n");
-                        var fine = massive[^2].Split(' ')[0];
-                        ytdlpWrapperRaw.ExecuteSync($"-g -f {fine} {sourceUrl}");
+                        var formatsOutput = ytdlpWrapperRaw.Output.ToString();
+                        var formatLines = formatsOutput.Trim().Split("\n");
+                        var formatId = formatLines[^2].Split(' ')[0];
+                        ytdlpWrapperRaw.ExecuteSync($"-g -f {formatId} {sourceUrl}");
                         var result = $"format_id: {itagVideo} | {ytdlpWrapperRaw.Output.ToString()}";
-                        res.Add(result);
+                        formatUrls.Add(result);
                         fallbackUsed = true;
                         break;
                     }
@@ -107,7 +107,7 @@ public abstract class MediaLink : IPreservable<IPreserved>
                 if (!fallbackUsed)
                 {
                     var result = $"format_id: {itagVideo} | {ytdlpWrapperRaw.Output.ToString()}";
-                    res.Add(result);
+                    formatUrls.Add(result);
 
                 }
             }
@@ -116,7 +116,7 @@ public abstract class MediaLink : IPreservable<IPreserved>
             {
                 Thread.Sleep(800);
                 counter = 0;
-                string filteredMassive = null;
+                string audioTrackSection = null;
                 var defaultTrackAdded = false;
                 while (true)
                 {
@@ -134,18 +134,18 @@ public abstract class MediaLink : IPreservable<IPreserved>
                         return null;
                     }
 
-                    var resus = ytdlpWrapperRaw.Output.ToString();
+                    var formatsOutput = ytdlpWrapperRaw.Output.ToString();
                     if (string.IsNullOrEmpty(AudioTrackId))
                     {
-                        var lines = resus.Split('\n');
+                        var lines = formatsOutput.Split('\n');
                         var keywords = new[] { itagAudio.Value.ToString(), "(default)" };
                         var filteredLines = lines.Where(line => keywords.All(word => line.Contains(word, StringComparison.OrdinalIgnoreCase))).ToArray();
                         var line = filteredLines.FirstOrDefault(x => Regex.IsMatch(x, $@"^{itagAudio}-\d+"));
-                        var fine = line?.Split(' ')[0] ?? itagAudio.ToString();
+                        var formatId = line?.Split(' ')[0] ?? itagAudio.ToString();
                         while (true)
                         {
                             ytdlpWrapperRaw.ExecuteSync(
-                                $"-g -f {fine} {sourceUrl}");
+                                $"-g -f {formatId} {sourceUrl}");
                             if (ytdlpWrapperRaw.Error.ToString().Contains("ERROR"))
                             {
                                 counter++;
@@ -161,14 +161,13 @@ public abstract class MediaLink : IPreservable<IPreserved>
                             break;
                         }
                         var result = $"format_id: {itagAudio} | {ytdlpWrapperRaw.Output.ToString()}";
-                        res.Add(result);
+                        formatUrls.Add(result);
                         defaultTrackAdded = true;
                         break;
                     }
-                    var massive = resus;
-                    filteredMassive =
-                        StringExtensions.JustBefore(StringExtensions.JustAfter(massive, $"{itagAudio}" + "-"), "[" + AudioTrackId);
-                    if (!string.IsNullOrEmpty(filteredMassive))
+                    audioTrackSection =
+                        StringExtensions.JustBefore(StringExtensions.JustAfter(formatsOutput, $"{itagAudio}" + "-"), "[" + AudioTrackId);
+                    if (!string.IsNullOrEmpty(audioTrackSection))
                         break;
                     counter++;
                     if (counter < 5)
@@ -181,15 +180,14 @@ public abstract class MediaLink : IPreservable<IPreserved>
                 }
                 if (!defaultTrackAdded)
                 {
-                    filteredMassive = $"{itagAudio}" + "-" + filteredMassive + "[" + AudioTrackId;
-                    var lines = filteredMassive.Split("\n");
+                    audioTrackSection = $"{itagAudio}" + "-" + audioTrackSection + "[" + AudioTrackId;
+                    var lines = audioTrackSection.Split("\n");
                     var line = lines.FirstOrDefault(x => x.Contains("[" + AudioTrackId));
-                    var fine = line.Trim().Split(' ')[0];
-                    var forResult = fine ?? "";
+                    var formatId = line.Trim().Split(' ')[0];
                     while (true)
                     {
                         ytdlpWrapperRaw.ExecuteSync(
-                            $"-g -f {forResult} {sourceUrl}");
+                            $"-g -f {formatId} {sourceUrl}");
                         if (ytdlpWrapperRaw.Error.ToString().Contains("ERROR"))
                         {
                             counter++;
@@ -205,23 +203,23 @@ public abstract class MediaLink : IPreservable<IPreserved>
                         break;
                     }
                     var lastResult = $"format_id: {itagAudio} | {ytdlpWrapperRaw.Output.ToString()}";
-                    res.Add(lastResult);
+                    formatUrls.Add(lastResult);
                 }
             }
 
-            return res;
+            return formatUrls;
         }
 
         if (Nsig.NotNullOrEmpty() && Signature.IsNullOrEmpty() && !string.IsNullOrEmpty(itagVideo.ToString()) &&
             string.IsNullOrEmpty(itagAudio.ToString()))
         {
-            var resL = new List<string>();
-            var wrap = new YtdlpWrapperRaw();
+            var formatUrls = new List<string>();
+            var ytdlpWrapperRaw = new YtdlpWrapperRaw();
             counter = 0;
             while (true)
             {
-                wrap.ExecuteSync($"--print \"format_id: %(format_id)s | %(url)s\" -f {itagVideo}  {sourceUrl}");
-                if (wrap.Error.ToString().Contains("ERROR"))
+                ytdlpWrapperRaw.ExecuteSync($"--print \"format_id: %(format_id)s | %(url)s\" -f {itagVideo}  {sourceUrl}");
+                if (ytdlpWrapperRaw.Error.ToString().Contains("ERROR"))
                 {
                     counter++;
                     if (counter < 5)
@@ -235,27 +233,26 @@ public abstract class MediaLink : IPreservable<IPreserved>
 
                 break;
             }
-            var resultStr = wrap.Output.ToString();
-            resL.Add(resultStr);
-            return resL;
+            formatUrls.Add(ytdlpWrapperRaw.Output.ToString());
+            return formatUrls;
         }
 
         if (Nsig.NotNullOrEmpty() && Signature.IsNullOrEmpty() && string.IsNullOrEmpty(itagVideo.ToString()) &&
             !string.IsNullOrEmpty(itagAudio.ToString()))
         {
-            var resL = new List<string>();
-            var wrap = new YtdlpWrapperRaw();
-            wrap.ExecuteSync($"--print \"format_id: %(format_id)s | %(url)s\" -f {itagAudio}  {sourceUrl}");
-            if (wrap.Error.ToString().Contains("ERROR"))
+            var formatUrls = new List<string>();
+            var ytdlpWrapperRaw = new YtdlpWrapperRaw();
+            ytdlpWrapperRaw.ExecuteSync($"--print \"format_id: %(format_id)s | %(url)s\" -f {itagAudio}  {sourceUrl}");
+            if (ytdlpWrapperRaw.Error.ToString().Contains("ERROR"))
             {
                 Thread.Sleep(800);
                 counter = 0;
-                string massive = null;
+                string audioTrackSection = null;
                 while (true)
                 {
-                    wrap.ExecuteSync(
+                    ytdlpWrapperRaw.ExecuteSync(
                         "-g -F " + sourceUrl);
-                    if (wrap.Error.ToString().Contains("ERROR"))
+                    if (ytdlpWrapperRaw.Error.ToString().Contains("ERROR"))
                     {
                         counter++;
                         if (counter < 5)
@@ -267,10 +264,10 @@ public abstract class MediaLink : IPreservable<IPreserved>
                         return null;
                     }
 
-                    var resus = wrap.Output.ToString();
-                    massive =
-                        StringExtensions.JustBefore(StringExtensions.JustAfter(resus, $"{itagAudio}" + "-"), "[" + AudioTrackId);
-                    if (!string.IsNullOrEmpty(massive))
+                    var formatsOutput = ytdlpWrapperRaw.Output.ToString();
+                    audioTrackSection =
+                        StringExtensions.JustBefore(StringExtensions.JustAfter(formatsOutput, $"{itagAudio}" + "-"), "[" + AudioTrackId);
+                    if (!string.IsNullOrEmpty(audioTrackSection))
                         break;
                     counter++;
                     if (counter < 5)
@@ -281,16 +278,15 @@ public abstract class MediaLink : IPreservable<IPreserved>
 
                     return null;
                 }
-                var allMassive = $"{itagAudio}" + "-" + massive + "[" + AudioTrackId;
-                var lines = allMassive.Split("\n");
+                var fullAudioTrackSection = $"{itagAudio}" + "-" + audioTrackSection + "[" + AudioTrackId;
+                var lines = fullAudioTrackSection.Split("\n");
                 var line = lines.FirstOrDefault(x => x.Contains("[" + AudioTrackId));
-                var fine = line.Trim().Split(' ')[0];
-                var forResult = fine ?? "";
+                var formatId = line.Trim().Split(' ')[0];
                 while (true)
                 {
-                    wrap.ExecuteSync(
-                        $"-g -f {forResult} {sourceUrl}");
-                    if (wrap.Error.ToString().Contains("ERROR"))
+                    ytdlpWrapperRaw.ExecuteSync(
+                        $"-g -f {formatId} {sourceUrl}");
+                    if (ytdlpWrapperRaw.Error.ToString().Contains("ERROR"))
                     {
                         counter++;
                         if (counter < 5)
@@ -304,16 +300,15 @@ public abstract class MediaLink : IPreservable<IPreserved>
 
                     break;
                 }
-                var result = $"format_id: {itagAudio} | {wrap.Output.ToString()}";
-                resL.Add(result);
+                var result = $"format_id: {itagAudio} | {ytdlpWrapperRaw.Output.ToString()}";
+                formatUrls.Add(result);
             }
             else
             {
-                var result = wrap.Output.ToString();
-                resL.Add(result);
+                formatUrls.Add(ytdlpWrapperRaw.Output.ToString());
             }
 
-            return resL;
+            return formatUrls;
         }
 
         return null;
@@ -432,20 +427,20 @@ public abstract class MediaLink : IPreservable<IPreserved>
             };
         }
 
-        AudioFormat aFormat;
+        AudioFormat audioFormat;
         switch (fileExt)
         {
             case "mp4":
-                aFormat = AudioFormat.Mp4;
+                audioFormat = AudioFormat.Mp4;
                 break;
             case "m4a":
-                aFormat = AudioFormat.Mp4;
+                audioFormat = AudioFormat.Mp4;
                 break;
             case "webm":
-                aFormat = AudioFormat.WebM;
+                audioFormat = AudioFormat.WebM;
                 break;
             default:
-                aFormat = AudioFormat.Unknown;
+                audioFormat = AudioFormat.Unknown;
                 break;
         }
 
@@ -453,7 +448,7 @@ public abstract class MediaLink : IPreservable<IPreserved>
         {
             Url = url,
             StreamQuality = itag.AsAudioTag.Quality,
-            Format = aFormat,
+            Format = audioFormat,
             Expire = expire.UnixTimeStampToDateTime(),
             Size = fileSize ?? 0,
             Itag = formatId.ToInt32()
@@ -473,7 +468,7 @@ public abstract class MediaLink : IPreservable<IPreserved>
     public long Size { get; set; }
 
     /// <summary>
-    /// Gets weather stream size is known
+    /// Gets whether stream size is known
     /// </summary>
     public bool HasSize => Size > 0;
     /// <summary>
