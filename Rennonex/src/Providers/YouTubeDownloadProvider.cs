@@ -359,10 +359,10 @@ public class YouTubeDownloadProvider : DownloadProvider
                 var cookieString = string.Join("; ", cookieHeader.Select(kvp => kvp.Key + "=" + kvp.Value));
                 headers.Add("Cookie", cookieString);
             }
-            string pageData2 = HttpClientEx.GetString(playerUrl, "POST", profile, headers);
+            string playerResponse = HttpClientEx.GetString(playerUrl, "POST", profile, headers);
             // A false result from stage 1 is only logged, so stage 2 still runs. An exception here
             // skips stage 2 and goes straight to the catch below.
-            if (!HandleSingleVideoFromPlayerConfig(pageData, ref videoInfo, pageData2))
+            if (!HandleSingleVideoFromPlayerConfig(pageData, ref videoInfo, playerResponse))
                 Log.Warning("Stage 1 parsing failed");
 
             var embeddedPlayerResponse = StringExtensions.JustAfter(pageData, "var ytInitialPlayerResponse = ", "}}};");
@@ -403,7 +403,7 @@ public class YouTubeDownloadProvider : DownloadProvider
         // Reached only when the command-line wrapper threw something other than a
         // ProviderException. The original page data is passed on, so the next path can read the
         // API key and player script from it.
-        return HandleSingleVideoFallbackOLD(url, pageData, videoInfo);
+        return HandleSingleVideoEmbeddedPlayerFallback(url, pageData, videoInfo);
     }
 
     /// <summary>
@@ -519,18 +519,18 @@ public class YouTubeDownloadProvider : DownloadProvider
             var adaptiveFormats = playerConfig["streamingData"]["adaptiveFormats"];
             if (adaptiveFormats != null)
             {
-                YouTubeUrl src2 = videoInfo.SourceUrl;
-                foreach (JToken fmt2 in adaptiveFormats)
+                YouTubeUrl src = videoInfo.SourceUrl;
+                foreach (JToken fmt in adaptiveFormats)
                 {
                     try
                     {
-                        MediaLink mediaLink2 = ParseFmtObject(fmt2, src2.Url);
-                        if (mediaLink2 == null) continue;
-                        mediaLink2.SourceUrl = src2.Url;
-                        mediaLink2.JsPlayer = jsPlayer;
-                        if (mediaLink2.IsVideoLink) mediaLink2.As<VideoLink>().IsDash = true;
-                        mediaLink2.IsFromAdaptiveMap = true;
-                        links.Add(mediaLink2);
+                        MediaLink mediaLink = ParseFmtObject(fmt, src.Url);
+                        if (mediaLink == null) continue;
+                        mediaLink.SourceUrl = src.Url;
+                        mediaLink.JsPlayer = jsPlayer;
+                        if (mediaLink.IsVideoLink) mediaLink.As<VideoLink>().IsDash = true;
+                        mediaLink.IsFromAdaptiveMap = true;
+                        links.Add(mediaLink);
                     }
                     catch (Exception ex)
                     {
@@ -603,17 +603,17 @@ public class YouTubeDownloadProvider : DownloadProvider
                 {
                     foreach (JToken track in tracks)
                     {
-                        string subtiteBaseUrl = track["baseUrl"].Value<string>();
-                        var isUrlValid = Regex.IsMatch(subtiteBaseUrl, @"(?:https?:\/\/)?(?:www\.)?youtube\.com");
+                        string subtitleBaseUrl = track["baseUrl"].Value<string>();
+                        var isUrlValid = Regex.IsMatch(subtitleBaseUrl, @"(?:https?:\/\/)?(?:www\.)?youtube\.com");
                         // A base URL that does not mention the site's host is treated as a
                         // relative path and prefixed with the site's origin.
-                        if (!isUrlValid) subtiteBaseUrl = string.Format("https://www.youtube.com{0}", subtiteBaseUrl);
+                        if (!isUrlValid) subtitleBaseUrl = string.Format("https://www.youtube.com{0}", subtitleBaseUrl);
 
-                        if (!subtiteBaseUrl.Contains("fmt=")) subtiteBaseUrl += "&fmt=srv3"; //Adding &fmt=srv3 for *.ytt type subtitle - new format
-                        var fmt = Regex.Match(subtiteBaseUrl, @"fmt=(?<format>[^&]*)").Groups["format"].Value;
-                        if (fmt != "srv3") subtiteBaseUrl = Regex.Replace(subtiteBaseUrl, @"fmt=(?<format>[^&]*)", "fmt=srv3");
+                        if (!subtitleBaseUrl.Contains("fmt=")) subtitleBaseUrl += "&fmt=srv3"; //Adding &fmt=srv3 for *.ytt type subtitle - new format
+                        var fmt = Regex.Match(subtitleBaseUrl, @"fmt=(?<format>[^&]*)").Groups["format"].Value;
+                        if (fmt != "srv3") subtitleBaseUrl = Regex.Replace(subtitleBaseUrl, @"fmt=(?<format>[^&]*)", "fmt=srv3");
 
-                        var subtitle = new Subtitle(subtiteBaseUrl, track["languageCode"].Value<string>(), track["vssId"].Value<string>());
+                        var subtitle = new Subtitle(subtitleBaseUrl, track["languageCode"].Value<string>(), track["vssId"].Value<string>());
                         // Prefers the first "text" descendant anywhere in the track entry, then
                         // falls back to name.simpleText.
                         string subtitleName = track.SelectToken("..text")?.Value<string>() ?? track["name"]["simpleText"]?.Value<string>();
@@ -701,7 +701,7 @@ public class YouTubeDownloadProvider : DownloadProvider
     /// profile. The response is parsed with fromFallback set, so any status other than OK throws
     /// VideoServerException. It throws ProviderException when no links result.
     /// </summary>
-    private VideoInfo HandleSingleVideoFallbackOLD(YouTubeUrl url, string pageData, VideoInfo videoInfo)
+    private VideoInfo HandleSingleVideoEmbeddedPlayerFallback(YouTubeUrl url, string pageData, VideoInfo videoInfo)
     {
         string videoId = url.Id;
         string pageVideoId = StringExtensions.JustAfter(pageData, "<meta itemprop=\"videoId\" content=\"", "\"");
@@ -717,8 +717,8 @@ public class YouTubeDownloadProvider : DownloadProvider
         var sts = Regex.Match(js, @"(?:signatureTimestamp|sts)\s*:\s*(?<sts>[0-9]{5})", RegexOptions.Singleline).Groups["sts"].Value;
         
         string profile = $"{{\"context\": {{\"client\": {{\"clientName\": \"TVHTML5_SIMPLY_EMBEDDED_PLAYER\", \"clientVersion\": \"2.0\", \"hl\": \"en\", \"timeZone\": \"UTC\", \"utcOffsetMinutes\": 0}}, \"thirdParty\": {{\"embedUrl\": \"https://www.youtube.com/\"}}}}, \"videoId\": \"{videoId}\", \"playbackContext\": {{\"contentPlaybackContext\": {{\"html5Preference\": \"HTML5_PREF_WANTS\", \"signatureTimestamp\": {sts}}}}}, \"contentCheckOk\": true, \"racyCheckOk\": true}}";
-        string pageData2 = HttpClientEx.GetString(playerUrl, "POST", profile);
-        HandleSingleVideoFromPlayerConfig(pageData, ref videoInfo, pageData2, true);
+        string playerResponse = HttpClientEx.GetString(playerUrl, "POST", profile);
+        HandleSingleVideoFromPlayerConfig(pageData, ref videoInfo, playerResponse, true);
         
         if (videoInfo.Links.Count > 0)
         {
@@ -772,13 +772,13 @@ public class YouTubeDownloadProvider : DownloadProvider
 
         foreach (var item in videoData["streams"]["videos"].Children())
         {
-            var url2 = item["url"].ToString();
+            var streamUrl = item["url"].ToString();
             var itagHit = item["itag"].ToObject<int>();
             // Expiry and size come from the stream URL's query string. For example,
             // "...&clen=524288&..." gives a size of 524288, and a URL without clen gives 0 rather
             // than triggering a length request.
-            var expire = Regex.Match(url2, @"expire=([^&]*)", RegexOptions.Singleline).Groups[1].Value.ToInt64();
-            var clen = Regex.Match(url2, @"clen=([^&]*)", RegexOptions.Singleline).Groups[1].Value;
+            var expire = Regex.Match(streamUrl, @"expire=([^&]*)", RegexOptions.Singleline).Groups[1].Value.ToInt64();
+            var clen = Regex.Match(streamUrl, @"clen=([^&]*)", RegexOptions.Singleline).Groups[1].Value;
             var size = !string.IsNullOrEmpty(clen) ? clen.ToInt64() : 0L;
             // Unknown itags are skipped silently here, unlike ParseFmtObject, which logs them. The
             // Ignore flag is not consulted on this path.
@@ -790,7 +790,7 @@ public class YouTubeDownloadProvider : DownloadProvider
                 {
                     var vlink = new VideoLink
                     {
-                        Url = url2,
+                        Url = streamUrl,
                         StreamQuality = itag.AsVideoTag.Quality,
                         Format = itag.AsVideoTag.Format,
                         Expire = DateTimeUtil.UnixTimeStampToDateTime(expire),
@@ -806,7 +806,7 @@ public class YouTubeDownloadProvider : DownloadProvider
                 {
                     var alink = new AudioLink
                     {
-                        Url = url2,
+                        Url = streamUrl,
                         StreamQuality = itag.AsAudioTag.Quality,
                         Format = itag.AsAudioTag.Format,
                         Expire = DateTimeUtil.UnixTimeStampToDateTime(expire),
@@ -819,22 +819,22 @@ public class YouTubeDownloadProvider : DownloadProvider
         // Same mapping as the loop above, applied to the endpoint's audio array.
         foreach (var item in videoData["streams"]["audios"].Children())
         {
-            var url3 = item["url"].ToString();
-            var itagHit2 = item["itag"].ToObject<int>();
-            var expire2 = Regex.Match(url3, @"expire=([^&]*)", RegexOptions.Singleline).Groups[1].Value.ToInt64();
-            var clen2 = Regex.Match(url3, @"clen=([^&]*)", RegexOptions.Singleline).Groups[1].Value;
-            var size2 = !string.IsNullOrEmpty(clen2) ? clen2.ToInt64() : 0L;
-            if (Itags.TryGetValue(itagHit2, out Itag itag))
+            var streamUrl = item["url"].ToString();
+            var itagHit = item["itag"].ToObject<int>();
+            var expire = Regex.Match(streamUrl, @"expire=([^&]*)", RegexOptions.Singleline).Groups[1].Value.ToInt64();
+            var clen = Regex.Match(streamUrl, @"clen=([^&]*)", RegexOptions.Singleline).Groups[1].Value;
+            var size = !string.IsNullOrEmpty(clen) ? clen.ToInt64() : 0L;
+            if (Itags.TryGetValue(itagHit, out Itag itag))
             {
                 if (itag is VideoItag)
                 {
                     var vlink = new VideoLink
                     {
-                        Url = url3,
+                        Url = streamUrl,
                         StreamQuality = itag.AsVideoTag.Quality,
                         Format = itag.AsVideoTag.Format,
-                        Expire = DateTimeUtil.UnixTimeStampToDateTime(expire2),
-                        Size = size2,
+                        Expire = DateTimeUtil.UnixTimeStampToDateTime(expire),
+                        Size = size,
                         IsDash = itag.AsVideoTag.IsDash,
                         IsHdr = itag.AsVideoTag.IsHdr,
                         Height = item["height"]?.Value<int>() ?? itag.AsVideoTag.Height,
@@ -846,11 +846,11 @@ public class YouTubeDownloadProvider : DownloadProvider
                 {
                     var alink = new AudioLink
                     {
-                        Url = url3,
+                        Url = streamUrl,
                         StreamQuality = itag.AsAudioTag.Quality,
                         Format = itag.AsAudioTag.Format,
-                        Expire = DateTimeUtil.UnixTimeStampToDateTime(expire2),
-                        Size = size2
+                        Expire = DateTimeUtil.UnixTimeStampToDateTime(expire),
+                        Size = size
                     };
                     links.Add(alink);
                 }
@@ -867,19 +867,19 @@ public class YouTubeDownloadProvider : DownloadProvider
         {
             foreach (var item in subtitles)
             {
-                var subtiteBaseUrl = item["url"].Value<string>();
-                var isUrlValid = Regex.IsMatch(subtiteBaseUrl, @"(?:https?:\/\/)?(?:www\.)?youtube\.com");
+                var subtitleBaseUrl = item["url"].Value<string>();
+                var isUrlValid = Regex.IsMatch(subtitleBaseUrl, @"(?:https?:\/\/)?(?:www\.)?youtube\.com");
                 // As in the player path, a caption URL that does not mention the site's host is
                 // treated as relative and prefixed with its origin.
-                if (!isUrlValid) subtiteBaseUrl = string.Format("https://www.youtube.com{0}", subtiteBaseUrl);
+                if (!isUrlValid) subtitleBaseUrl = string.Format("https://www.youtube.com{0}", subtitleBaseUrl);
 
-                if (!subtiteBaseUrl.Contains("fmt=")) subtiteBaseUrl += "&fmt=srv3"; //Adding &fmt=srv3 for *.ytt type subtitle - new format
-                var fmt = Regex.Match(subtiteBaseUrl, @"fmt=(?<format>[^&]*)").Groups["format"].Value;
-                if (fmt != "srv3") subtiteBaseUrl = Regex.Replace(subtiteBaseUrl, @"fmt=(?<format>[^&]*)", "fmt=srv3");
+                if (!subtitleBaseUrl.Contains("fmt=")) subtitleBaseUrl += "&fmt=srv3"; //Adding &fmt=srv3 for *.ytt type subtitle - new format
+                var fmt = Regex.Match(subtitleBaseUrl, @"fmt=(?<format>[^&]*)").Groups["format"].Value;
+                if (fmt != "srv3") subtitleBaseUrl = Regex.Replace(subtitleBaseUrl, @"fmt=(?<format>[^&]*)", "fmt=srv3");
 
                 // The language code fills both the code and the id argument, because this response
                 // has no separate track id.
-                var subtitle = new Subtitle(subtiteBaseUrl, item["language_code"].Value<string>(), item["language_code"].Value<string>())
+                var subtitle = new Subtitle(subtitleBaseUrl, item["language_code"].Value<string>(), item["language_code"].Value<string>())
                 {
                     LanguageName = item["language"]?.Value<string>()
                 };
@@ -904,7 +904,7 @@ public class YouTubeDownloadProvider : DownloadProvider
     {
         // Ids starting with any of these two-letter prefixes have no browsable playlist page and
         // are read through the watch-page panel instead.
-        var InvalidPlaylistRange = new string[] { "RD", "UL", "PU", "OL" };
+        var mixPlaylistPrefixes = new string[] { "RD", "UL", "PU", "OL" };
         List<string> playlistItems = new List<string>();
         PlaylistInfo playlistInfo = new PlaylistInfo()
         {
@@ -912,13 +912,13 @@ public class YouTubeDownloadProvider : DownloadProvider
             Id = url.Playlist
         };
 
-        var isYouTubeMixPlaylist = InvalidPlaylistRange.Any(url.Playlist.StartsWith);
+        var isYouTubeMixPlaylist = mixPlaylistPrefixes.Any(url.Playlist.StartsWith);
         try
         {
             string dataContent = string.Empty, pageData = string.Empty;
             List<Dictionary<string, string>> playlistRenderer = null;
             var isOldPlaylist = true;
-            var PlaylistIsShorts = false;
+            var playlistIsShorts = false;
 
             if (isYouTubeMixPlaylist)
             {
@@ -1008,13 +1008,13 @@ public class YouTubeDownloadProvider : DownloadProvider
                 var playlistMetaData = fileObject.SelectToken("microformat.microformatDataRenderer");
                 // Three page shapes are tried in turn: a playlistVideoListRenderer, then a
                 // richGridRenderer, then the bare itemSectionRenderer. The last one sets
-                // PlaylistIsShorts, which selects the lockupViewModel branch below.
-                var syndicatedMetaData = fileObject.SelectToken("$.contents.twoColumnBrowseResultsRenderer.tabs[0].tabRenderer.content.sectionListRenderer..itemSectionRenderer.contents[0].playlistVideoListRenderer");
-                if (syndicatedMetaData == null) syndicatedMetaData = fileObject.SelectToken("$.contents.twoColumnBrowseResultsRenderer.tabs[0].tabRenderer.content.sectionListRenderer..itemSectionRenderer.contents[0].richGridRenderer");
-                if (syndicatedMetaData == null)
+                // playlistIsShorts, which selects the lockupViewModel branch below.
+                var videoListRenderer = fileObject.SelectToken("$.contents.twoColumnBrowseResultsRenderer.tabs[0].tabRenderer.content.sectionListRenderer..itemSectionRenderer.contents[0].playlistVideoListRenderer");
+                if (videoListRenderer == null) videoListRenderer = fileObject.SelectToken("$.contents.twoColumnBrowseResultsRenderer.tabs[0].tabRenderer.content.sectionListRenderer..itemSectionRenderer.contents[0].richGridRenderer");
+                if (videoListRenderer == null)
                 {
-                    syndicatedMetaData = fileObject.SelectToken("$.contents.twoColumnBrowseResultsRenderer.tabs[0].tabRenderer.content.sectionListRenderer..itemSectionRenderer");
-                    PlaylistIsShorts = true;
+                    videoListRenderer = fileObject.SelectToken("$.contents.twoColumnBrowseResultsRenderer.tabs[0].tabRenderer.content.sectionListRenderer..itemSectionRenderer");
+                    playlistIsShorts = true;
                 }
                 playlistInfo.Title = playlistMetaData["title"].Value<string>();
                 playlistInfo.Description = playlistMetaData["description"].Value<string>();
@@ -1025,14 +1025,14 @@ public class YouTubeDownloadProvider : DownloadProvider
                 // Owner data comes from videoOwnerRenderer when present. Otherwise it is taken
                 // from playlistHeaderRenderer without an avatar, and each lookup there may yield
                 // null.
-                var videoOwneRendererData = fileObject.SelectToken("$..videoOwnerRenderer");
-                if (videoOwneRendererData != null)
+                var videoOwnerRendererData = fileObject.SelectToken("$..videoOwnerRenderer");
+                if (videoOwnerRendererData != null)
                 {
                     playlistInfo.Owner = new YouTubeUser();
-                    playlistInfo.Owner.Id = videoOwneRendererData.SelectToken("$.title..browseId").Value<string>();
-                    playlistInfo.Owner.Name = videoOwneRendererData.SelectToken("$.title..text").Value<string>();
-                    playlistInfo.Owner.ProfileUrl = "https://youtube.com" + videoOwneRendererData.SelectToken("$.title..canonicalBaseUrl").Value<string>();
-                    var thumbs = videoOwneRendererData.SelectToken("$..thumbnails[0]");
+                    playlistInfo.Owner.Id = videoOwnerRendererData.SelectToken("$.title..browseId").Value<string>();
+                    playlistInfo.Owner.Name = videoOwnerRendererData.SelectToken("$.title..text").Value<string>();
+                    playlistInfo.Owner.ProfileUrl = "https://youtube.com" + videoOwnerRendererData.SelectToken("$.title..canonicalBaseUrl").Value<string>();
+                    var thumbs = videoOwnerRendererData.SelectToken("$..thumbnails[0]");
                     playlistInfo.Owner.Thumbnail = new Thumbnail(thumbs["url"].Value<string>(), thumbs["width"].Value<int>(), thumbs["height"].Value<int>());
                 }
                 else
@@ -1047,14 +1047,14 @@ public class YouTubeDownloadProvider : DownloadProvider
                 // The preview is raised before any video is loaded, so the caller can show title
                 // and owner while the items are still being fetched.
                 RaisePreviewInfoEvent(playlistInfo);
-                if (!PlaylistIsShorts)
+                if (!playlistIsShorts)
                 {
-                    isOldPlaylist = syndicatedMetaData["contents"].Any(i => i.SelectToken("playlistVideoRenderer", false) != null);
-                    string listJToken = isOldPlaylist ? "playlistVideoRenderer.videoId" : "richItemRenderer..reelWatchEndpoint.videoId";
-                    playlistItems.AddRange(syndicatedMetaData["contents"].Select(jt => jt.SelectToken(listJToken)?.Value<string>()).Where(i => !string.IsNullOrEmpty(i)));
+                    isOldPlaylist = videoListRenderer["contents"].Any(i => i.SelectToken("playlistVideoRenderer", false) != null);
+                    string videoIdPath = isOldPlaylist ? "playlistVideoRenderer.videoId" : "richItemRenderer..reelWatchEndpoint.videoId";
+                    playlistItems.AddRange(videoListRenderer["contents"].Select(jt => jt.SelectToken(videoIdPath)?.Value<string>()).Where(i => !string.IsNullOrEmpty(i)));
                     // Only playlistVideoRenderer entries contribute indexes, so reel entries end
                     // up ordered at the end.
-                    playlistRenderer = syndicatedMetaData["contents"].Where(item =>
+                    playlistRenderer = videoListRenderer["contents"].Where(item =>
                     {
                         var w = item["playlistVideoRenderer"]?["videoId"]?.Value<string>();
                         return !string.IsNullOrEmpty(w);
@@ -1069,17 +1069,16 @@ public class YouTubeDownloadProvider : DownloadProvider
                     // The continuation token is looked for in three places, in order: the old
                     // continuations array, then the last entry's continuationCommand, then a
                     // continuationCommand nested in a commandExecutorCommand.
-                    var continuationToken = syndicatedMetaData.SelectToken("continuations[0].nextContinuationData.continuation", false)?.Value<string>();
-                    if (continuationToken == null)
+                    var continuation = videoListRenderer.SelectToken("continuations[0].nextContinuationData.continuation", false)?.Value<string>();
+                    if (continuation == null)
                     {
-                        continuationToken = syndicatedMetaData.SelectToken("$..contents[-1:].continuationItemRenderer.continuationEndpoint.continuationCommand.token")?.Value<string>();
-                        if (continuationToken == null)
+                        continuation = videoListRenderer.SelectToken("$..contents[-1:].continuationItemRenderer.continuationEndpoint.continuationCommand.token")?.Value<string>();
+                        if (continuation == null)
                         {
-                            continuationToken = syndicatedMetaData.SelectToken("$..contents[-1:].continuationItemRenderer.continuationEndpoint.commandExecutorCommand.commands..continuationCommand.token")?.Value<string>();
+                            continuation = videoListRenderer.SelectToken("$..contents[-1:].continuationItemRenderer.continuationEndpoint.commandExecutorCommand.commands..continuationCommand.token")?.Value<string>();
                         }
                     }
 
-                    var continuation = continuationToken;
                     if (continuation.NotNullOrEmpty())
                     {
                         // The client context JSON is cut verbatim from the page between these two
@@ -1093,7 +1092,7 @@ public class YouTubeDownloadProvider : DownloadProvider
                         {
                             string playlistContinuationUrl = "https://www.youtube.com/youtubei/v1/browse?prettyPrint=false";
                             var postData = $"{{\"context\":{responseContext},\"continuation\":\"{continuation}\"}}";
-                            pageData = HttpClientEx.GetString(playlistContinuationUrl, "POST", postData.ToString(), new Dictionary<string, string>
+                            pageData = HttpClientEx.GetString(playlistContinuationUrl, "POST", postData, new Dictionary<string, string>
                             {
                                 { "Content-Type", "application/json" }
                             });
@@ -1123,10 +1122,10 @@ public class YouTubeDownloadProvider : DownloadProvider
                 {
                     // In this branch, true means the first page uses lockupViewModel entries.
                     // Their contentId is collected and duplicates on this page are dropped.
-                    isOldPlaylist = syndicatedMetaData["contents"].Any(i => i.SelectToken("lockupViewModel", false) != null);
-                    string listJToken = isOldPlaylist ? "lockupViewModel.contentId" : "richItemRenderer..reelWatchEndpoint.videoId";
-                    playlistItems.AddRange(syndicatedMetaData["contents"].Select(jt => jt.SelectToken(listJToken)?.Value<string>()).Where(i => !string.IsNullOrEmpty(i)).Distinct());
-                    playlistRenderer = syndicatedMetaData["contents"].Where(item =>
+                    isOldPlaylist = videoListRenderer["contents"].Any(i => i.SelectToken("lockupViewModel", false) != null);
+                    string videoIdPath = isOldPlaylist ? "lockupViewModel.contentId" : "richItemRenderer..reelWatchEndpoint.videoId";
+                    playlistItems.AddRange(videoListRenderer["contents"].Select(jt => jt.SelectToken(videoIdPath)?.Value<string>()).Where(i => !string.IsNullOrEmpty(i)).Distinct());
+                    playlistRenderer = videoListRenderer["contents"].Where(item =>
                     {
                         var w = item["lockupViewModel"]?["contentId"]?.Value<string>();
                         return !string.IsNullOrEmpty(w);
@@ -1138,8 +1137,7 @@ public class YouTubeDownloadProvider : DownloadProvider
                             { "index", item["lockupViewModel"]?["rendererContext"]?["commandContext"]?["onTap"]?["innertubeCommand"]?["watchEndpoint"]?["index"]?.Value<string>() }
                         };
                     }).DistinctBy(d => d["videoId"]).ToList();
-                    var continuationToken = syndicatedMetaData.SelectToken("$..contents[-1:].continuationItemViewModel.continuationCommand.innertubeCommand.continuationCommand.token")?.Value<string>();
-                    var continuation = continuationToken;
+                    var continuation = videoListRenderer.SelectToken("$..contents[-1:].continuationItemViewModel.continuationCommand.innertubeCommand.continuationCommand.token")?.Value<string>();
                     if (continuation.NotNullOrEmpty())
                     {
                         var responseContext = StringExtensions.JustBefore(StringExtensions.JustAfter(pageData, "INNERTUBE_CONTEXT\":"), ",\"INNERTUBE_CONTEXT_CLIENT_NAME");
@@ -1150,7 +1148,7 @@ public class YouTubeDownloadProvider : DownloadProvider
                         {
                             string playlistContinuationUrl = "https://www.youtube.com/youtubei/v1/browse?prettyPrint=false";
                             var postData = $"{{\"context\":{responseContext},\"continuation\":\"{continuation}\"}}";
-                            pageData = HttpClientEx.GetString(playlistContinuationUrl, "POST", postData.ToString(), new Dictionary<string, string>
+                            pageData = HttpClientEx.GetString(playlistContinuationUrl, "POST", postData, new Dictionary<string, string>
                             {
                                 { "Content-Type", "application/json" }
                             });
@@ -1202,8 +1200,8 @@ public class YouTubeDownloadProvider : DownloadProvider
                 // one waits 0.7 s, and a longer gap gives a negative delay that returns at once.
                 WaitForVideoRequest(TimeSpan.FromSeconds(1) - parserPacer.Elapsed);
                 parserPacer.Restart();
-                var subP = new YouTubeDownloadProvider();
-                subP.RunWorkerCompleted += (sender, args) =>
+                var childProvider = new YouTubeDownloadProvider();
+                childProvider.RunWorkerCompleted += (sender, args) =>
                 {
                     // Only successful, non-cancelled results are kept; failed and cancelled
                     // children are logged. The returned list can therefore be shorter than the id
@@ -1214,7 +1212,7 @@ public class YouTubeDownloadProvider : DownloadProvider
                     // Counts this completion before its own Signal, and the percentage is capped
                     // at 99 so that 100 is reported only after ordering. For example, with 8 ids
                     // the third completion gives 3 / 0.08 = 37.5, reported as 37.
-                    int count2 = (waitHandle.InitialCount - waitHandle.CurrentCount) + 1;
+                    int completedCount = (waitHandle.InitialCount - waitHandle.CurrentCount) + 1;
                     if (IsBusy)
                     {
                         try
@@ -1222,7 +1220,7 @@ public class YouTubeDownloadProvider : DownloadProvider
                             // Progress is sent only while this worker is still busy, and any
                             // exception from ReportProgress is swallowed so a finished or
                             // cancelled parent does not break the child's callback.
-                            ReportProgress(Math.Min(99, (int)(count2 / (waitHandle.InitialCount / 100f))), playlistInfo);
+                            ReportProgress(Math.Min(99, (int)(completedCount / (waitHandle.InitialCount / 100f))), playlistInfo);
                         }
                         catch { }
                     }
@@ -1233,7 +1231,7 @@ public class YouTubeDownloadProvider : DownloadProvider
                 };
                 // Mix lists leave isOldPlaylist true and always load watch URLs. Only reel-based
                 // pages load shorts URLs.
-                subP.ReceiveMediaInfo(YouTubeUrl.Parse(string.Format("https://www.youtube.com/{0}", isOldPlaylist ? "watch?v=" + v : "shorts/" + v)));
+                childProvider.ReceiveMediaInfo(YouTubeUrl.Parse(string.Format("https://www.youtube.com/{0}", isOldPlaylist ? "watch?v=" + v : "shorts/" + v)));
             }
             waitHandle.Wait();
             if (playlistRenderer?.Count > 0)
@@ -1311,8 +1309,8 @@ public class YouTubeDownloadProvider : DownloadProvider
         {
             gate.Wait();
             if (CancellationPending) throw new OperationCanceledException();
-            var subP = new YouTubeDownloadProvider();
-            subP.RunWorkerCompleted += (sender, args) =>
+            var childProvider = new YouTubeDownloadProvider();
+            childProvider.RunWorkerCompleted += (sender, args) =>
             {
                 if (args.Error == null && !args.Cancelled) items.Add((VideoInfo)args.Result);
                 // Signals first, so the count below includes this completion. For example, with 4
@@ -1333,7 +1331,7 @@ public class YouTubeDownloadProvider : DownloadProvider
                 }
                 gate.Release();
             };
-            subP.ReceiveMediaInfo(YouTubeUrl.Parse(p));
+            childProvider.ReceiveMediaInfo(YouTubeUrl.Parse(p));
         }
 
         waitHandle.Wait();
@@ -1366,12 +1364,12 @@ public class YouTubeDownloadProvider : DownloadProvider
                     // JObject.Parse throw out of the method.
                     var error = HttpClientEx.ParseWebResponse(e.Response as HttpWebResponse);
                     JObject jsonResult = JObject.Parse(error);
-                    var subtiteError = jsonResult["error"];
-                    if (subtiteError !=null)
+                    var apiError = jsonResult["error"];
+                    if (apiError !=null)
                     {
-                        var domain = subtiteError["errors"][0]["domain"].ToString();
-                        var reason = subtiteError["errors"][0]["reason"].ToString();
-                        var message = subtiteError["errors"][0]["message"].ToString();
+                        var domain = apiError["errors"][0]["domain"].ToString();
+                        var reason = apiError["errors"][0]["reason"].ToString();
+                        var message = apiError["errors"][0]["message"].ToString();
 
                         // Both reasons map to a fixed private-playlist message with no retry.
                         if (reason == "playlistItemsNotAccessible" || reason == "playlistNotFound")
@@ -1452,16 +1450,14 @@ public class YouTubeDownloadProvider : DownloadProvider
                         {
                             // The cipher's url field is percent-encoded inside the query string
                             // and is decoded once here.
-                            var url = System.Uri.UnescapeDataString(fieldPair[1]);
-                            urlHit = url;
+                            urlHit = System.Uri.UnescapeDataString(fieldPair[1]);
                             break;
                         }
 
                     case "s":
                         {
                             //Encrypted signature is sent if the video is an age restricted video.
-                            var sig = fieldPair[1];
-                            sigHit = sig;
+                            sigHit = fieldPair[1];
                             break;
                         }
                 }
@@ -1604,8 +1600,7 @@ public class YouTubeDownloadProvider : DownloadProvider
     {
         List<MediaLink> result = new List<MediaLink>();
 
-        MatchCollection matchCollection = Regex.Matches(m3u8, "https://[^\"\\s]+\\.m3u8");
-        foreach (Match item in matchCollection)
+        foreach (Match item in Regex.Matches(m3u8, "https://[^\"\\s]+\\.m3u8"))
         {
             string urlHit = item.Value;
 
@@ -1686,8 +1681,7 @@ public class YouTubeDownloadProvider : DownloadProvider
         try
         {
             List<string> videoIds = new();
-            var youtubeUrlFetch = url.GetChannelUrl();
-            var pageData = HttpClientEx.GetString(youtubeUrlFetch);
+            var pageData = HttpClientEx.GetString(url.GetChannelUrl());
             string dataContent = StringExtensions.JustAfter(pageData, "var ytInitialData = ", "};");
             if (dataContent.IsNullOrEmpty()) throw new ProviderException(Strings.UnableToObtainPlaylistInformation);
 
@@ -1724,10 +1718,10 @@ public class YouTubeDownloadProvider : DownloadProvider
                 var thumb = metaData.SelectToken("avatar.thumbnails[-1:]");
                 channel.Thumbnail = new Thumbnail(thumb["url"].Value<string>(), thumb["width"].Value<int>(), thumb["height"].Value<int>());
                 channelInfo.Description = metaData.SelectToken("tagline.channelTaglineRenderer.content")?.Value<string>();
-                // If the count token is missing, v has no value, .Value throws, and the channel
+                // If the count token is missing, videoCount has no value, .Value throws, and the channel
                 // goes to the fallback.
-                var v = metaData.SelectToken("videosCountText.runs[0].text")?.Value<int>();
-                channelInfo.Videos.Capacity = v.Value;
+                var videoCount = metaData.SelectToken("videosCountText.runs[0].text")?.Value<int>();
+                channelInfo.Videos.Capacity = videoCount.Value;
                 channelInfo.Subscribers = metaData.SelectToken("subscriberCountText.simpleText")?.Value<string>()?.JustBefore(" ");
                 foreach (var thumbSource in metaData["tvBanner"]["thumbnails"])
                 {
@@ -1740,11 +1734,10 @@ public class YouTubeDownloadProvider : DownloadProvider
             RaisePreviewInfoEvent(channelInfo);
 
             // Videos are read from the tab at index 1 of the browse results.
-            JToken syndicatedMetaData = fileObject.SelectToken("$.contents.twoColumnBrowseResultsRenderer.tabs[1].tabRenderer.content.richGridRenderer");
-            videoIds.AddRange(syndicatedMetaData["contents"].Select(jt => jt.SelectToken("$..lockupViewModel.contentId")?.Value<string>()).Where(vId => vId.NotNullOrEmpty()));
+            JToken videoListRenderer = fileObject.SelectToken("$.contents.twoColumnBrowseResultsRenderer.tabs[1].tabRenderer.content.richGridRenderer");
+            videoIds.AddRange(videoListRenderer["contents"].Select(jt => jt.SelectToken("$..lockupViewModel.contentId")?.Value<string>()).Where(vId => vId.NotNullOrEmpty()));
             // Takes the first continuation token found anywhere under the grid.
-            var chContinuationToken = syndicatedMetaData.SelectToken("..continuationItemRenderer.continuationEndpoint.continuationCommand.token")?.Value<string>();
-            var chContinuation = chContinuationToken;
+            var chContinuation = videoListRenderer.SelectToken("..continuationItemRenderer.continuationEndpoint.continuationCommand.token")?.Value<string>();
             if (chContinuation.NotNullOrEmpty())
             {
                 pageData = "\"/browse_ajax?action_continuation=1&amp;continuation=" + chContinuation + "\"";
@@ -1752,13 +1745,13 @@ public class YouTubeDownloadProvider : DownloadProvider
                 Match m;
                 for (m = _playlistContinuationRegex.Match(pageData); m.Success; m = _playlistContinuationRegex.Match("\"/browse_ajax?action_continuation=1&amp;continuation=" + chContinuation + "\""))
                 {
-                    string playlistContinuationUrl = "https://www.youtube.com/youtubei/v1/browse?key=YOUTUBE_API_KEY_PLACEHOLDER";
+                    string continuationUrl = "https://www.youtube.com/youtubei/v1/browse?key=YOUTUBE_API_KEY_PLACEHOLDER";
                     // Unlike the playlist path, the continuation request sends a fixed WEB client
                     // context rather than one copied from the page, with the token added as a
                     // top-level field.
-                    JObject postData2 = JObject.Parse("{\"context\":{\"client\":{\"clientName\":\"WEB\",\"clientVersion\":\"2.20240422.01.00\"}}}");
-                    postData2.Add("continuation", chContinuation);
-                    var responseData = HttpClientEx.GetString(playlistContinuationUrl, "POST", postData2.ToString(), new Dictionary<string, string>
+                    JObject postData = JObject.Parse("{\"context\":{\"client\":{\"clientName\":\"WEB\",\"clientVersion\":\"2.20240422.01.00\"}}}");
+                    postData.Add("continuation", chContinuation);
+                    var responseData = HttpClientEx.GetString(continuationUrl, "POST", postData.ToString(), new Dictionary<string, string>
                     {
                         { "Content-Type", "application/json" }
                     });
@@ -1770,11 +1763,11 @@ public class YouTubeDownloadProvider : DownloadProvider
                         if (retry++ < 3) continue;
                         throw new InvalidOperationException(Strings.UnableToObtainPlaylistInformation);
                     }
-                    JToken t;
-                    if ((t = JObject.Parse(responseData).SelectToken("$..appendContinuationItemsAction")) == null) break;
-                    JToken itemSection = t.SelectToken("continuationItems");
-                    videoIds.AddRange(itemSection.Select(jt => jt.SelectToken("$..lockupViewModel.contentId")?.Value<string>()).Where(vId => vId.NotNullOrEmpty()));
-                    chContinuation = t.SelectToken("$..continuationItems[-1:].continuationItemRenderer.continuationEndpoint.continuationCommand.token")?.Value<string>();
+                    JToken continuationAction;
+                    if ((continuationAction = JObject.Parse(responseData).SelectToken("$..appendContinuationItemsAction")) == null) break;
+                    JToken continuationItems = continuationAction.SelectToken("continuationItems");
+                    videoIds.AddRange(continuationItems.Select(jt => jt.SelectToken("$..lockupViewModel.contentId")?.Value<string>()).Where(vId => vId.NotNullOrEmpty()));
+                    chContinuation = continuationAction.SelectToken("$..continuationItems[-1:].continuationItemRenderer.continuationEndpoint.continuationCommand.token")?.Value<string>();
                     if (!chContinuation.NotNullOrEmpty()) break;
                 }
             }
@@ -1783,12 +1776,12 @@ public class YouTubeDownloadProvider : DownloadProvider
             CountdownEvent waitHandle = new CountdownEvent(videoIds.Count);
             var gate = new SemaphoreSlim(MaxConcurrentParsers, MaxConcurrentParsers);
             var channelVideos = new ConcurrentBag<VideoInfo>();
-            foreach (var cV in videoIds)
+            foreach (var videoId in videoIds)
             {
                 gate.Wait();
                 if (CancellationPending) throw new OperationCanceledException();
-                var subP = new YouTubeDownloadProvider();
-                subP.RunWorkerCompleted += (sender, args) =>
+                var childProvider = new YouTubeDownloadProvider();
+                childProvider.RunWorkerCompleted += (sender, args) =>
                 {
                     if (args.Error == null && !args.Cancelled) channelVideos.Add((VideoInfo)args.Result);
                     // Signals before counting, with no cap at 99. For example, with 4 videos the
@@ -1809,7 +1802,7 @@ public class YouTubeDownloadProvider : DownloadProvider
                     }
                     gate.Release();
                 };
-                subP.ReceiveMediaInfo(YouTubeUrl.Parse("https://www.youtube.com/watch?v=" + cV));
+                childProvider.ReceiveMediaInfo(YouTubeUrl.Parse("https://www.youtube.com/watch?v=" + videoId));
             }
             waitHandle.Wait();
             ReportProgress(100, channelInfo);
@@ -1855,25 +1848,25 @@ public class YouTubeDownloadProvider : DownloadProvider
             channelInfo.Description = channelData["description"]?.Value<string>();
             channelInfo.Thumbnails.Add(new Thumbnail(channelData["thumbnailUrl"].Value<string>(), 0, 0));
             channelInfo.Owner = channel;
-            var videos = new List<string>();
-            foreach (var v in channelData["videos"])
+            var videoUrls = new List<string>();
+            foreach (var video in channelData["videoUrls"])
             {
-                var url2 = v["url"].Value<string>();
+                var videoUrl = video["url"].Value<string>();
                 // Entries with an empty url are skipped, so the countdown is sized only for URLs
                 // actually loaded.
-                if (url2.NotNullOrEmpty()) videos.Add(url2);
+                if (videoUrl.NotNullOrEmpty()) videoUrls.Add(videoUrl);
             }
 
             RaisePreviewInfoEvent(channelInfo);
-            CountdownEvent waitHandle = new CountdownEvent(videos.Count);
+            CountdownEvent waitHandle = new CountdownEvent(videoUrls.Count);
             var gate = new SemaphoreSlim(MaxConcurrentParsers, MaxConcurrentParsers);
             var channelVideos = new ConcurrentBag<VideoInfo>();
-            foreach (var v in videos)
+            foreach (var videoUrl in videoUrls)
             {
                 gate.Wait();
                 if (CancellationPending) throw new OperationCanceledException();
-                var subP = new YouTubeDownloadProvider();
-                subP.RunWorkerCompleted += (sender, args) =>
+                var childProvider = new YouTubeDownloadProvider();
+                childProvider.RunWorkerCompleted += (sender, args) =>
                 {
                     if (args.Error == null && !args.Cancelled) channelVideos.Add((VideoInfo)args.Result);
                     if (!waitHandle.IsSet)
@@ -1891,7 +1884,7 @@ public class YouTubeDownloadProvider : DownloadProvider
                     }
                     gate.Release();
                 };
-                subP.ReceiveMediaInfo(YouTubeUrl.Parse(v));
+                childProvider.ReceiveMediaInfo(YouTubeUrl.Parse(videoUrl));
             }
             waitHandle.Wait();
             ReportProgress(100, channelInfo);
