@@ -152,7 +152,7 @@ namespace Rennonex
 					? download.ConversionProfile.OutputFileName == d.FileName
 					: download.FileName == d.FileName)) && download.Parent == null)
 			{
-				var filenames = videos
+				var sameNameVideos = videos
 					.Where(d => download.FileType.Equals(d.FileType) &&
 								FileSystem.GetNameWithoutIndex(download.Name).Equals(FileSystem.GetNameWithoutIndex(d.Name)))
 					.ToList();
@@ -161,7 +161,7 @@ namespace Rennonex
 
 				var diskFilenames = Directory.GetFiles(directory!, "*." + download.FileType, SearchOption.TopDirectoryOnly);
 
-				var reserved = filenames.Select(d => d.FileName);
+				var reserved = sameNameVideos.Select(d => d.FileName);
 
 				var existingFilenames = diskFilenames
 					.Union(reserved)
@@ -307,9 +307,9 @@ namespace Rennonex
 					if (items.Count == 0)
 						items.Add((VideoDownload)download);
 
-					ThreadPool.QueueUserWorkItem(items =>
+					ThreadPool.QueueUserWorkItem(state =>
 					{
-						var list = (List<VideoDownload>)items;
+						var list = (List<VideoDownload>)state;
 
 						foreach (var item in list)
 						{
@@ -331,9 +331,9 @@ namespace Rennonex
 								item.DownloadTask.Stop();
 							}
 
-							if (item.DownloadTask is MultifileDownloadTask mediaDownload && mediaDownload.Downloads != null)
+							if (item.DownloadTask is MultifileDownloadTask multifileTask && multifileTask.Downloads != null)
 							{
-								foreach (var fileDownload in mediaDownload.Downloads)
+								foreach (var fileDownload in multifileTask.Downloads)
 								{
 									FileSystem.DeleteFile(fileDownload.FileName);
 								}
@@ -384,9 +384,9 @@ namespace Rennonex
 					FileSystem.DeleteFile(subtitle.SrtFilename, useTrash);
 				}
 
-				if (videoDownload.DownloadTask is MultifileDownloadTask mediaDownload && mediaDownload.Downloads != null)
+				if (videoDownload.DownloadTask is MultifileDownloadTask multifileTask && multifileTask.Downloads != null)
 				{
-					foreach (var fileDownload in mediaDownload.Downloads)
+					foreach (var fileDownload in multifileTask.Downloads)
 					{
 						FileSystem.DeleteFile(fileDownload.FileName);
 					}

@@ -39,25 +39,21 @@ public class ApplicationController : Controller {
 			var attachments = new List<TicketAttachment>();
 			if (System.IO.File.Exists(Application.LogFilePath)) {
 				var logContent = Encoding.UTF8.GetBytes(System.IO.File.ReadAllText(Application.LogFilePath,Encoding.UTF8));
-				var limit = logContent.Length - 1000000;
-				if (limit > 0) {
+				var offset = logContent.Length - 1000000;
+				if (offset > 0) {
 					var limitedByteArray = new byte[1000000];
-					Array.Copy(logContent,limit,limitedByteArray,0,1000000);
+					Array.Copy(logContent,offset,limitedByteArray,0,1000000);
 					logContent = limitedByteArray;
 				}
 				var now = DateTime.Now;
 				var filename = $"log-{now.Year}-{now.Month}-{now.Day}---{now.Hour}-{now.Minute}.txt";
 				attachments.Add(new TicketAttachment(filename,"text/plain",logContent));
 			}
-			string name = payload.Name,
-				email = payload.Email,
-				subject = payload.Subject,
-				text = payload.Text;
 			var ticket = new SupportTicket() {
-				Name = name,
-				From = email,
-				Subject = subject,
-				Message = text,
+				Name = payload.Name,
+				From = payload.Email,
+				Subject = payload.Subject,
+				Message = payload.Text,
 				Attachments = attachments,
 				Type = TicketTypes.Private,
 				AppVersion = Application.Version,

@@ -64,7 +64,7 @@ public class DownloadsController : ControllerBase {
 		try {
 			foreach (var id in ids) {
 				var downloadId = Guid.Parse(id);
-				var download = DownloadManager.DownloadsFlatten.SingleOrDefault(downloads => downloads.Id == downloadId);
+				var download = DownloadManager.DownloadsFlatten.SingleOrDefault(d => d.Id == downloadId);
 				if (download != null && !download.IsActive) DownloadManager.LaunchDownload(download);
 			}
 		}

@@ -27,24 +27,24 @@ public class HistoryController : Controller {
 
 	[HttpPost]
 	public ActionResult Insert([FromBody] object request) {
-		var obj = JObject.Parse(request.ToString());
-		var thumbnails = JsonConvert.DeserializeObject<List<Thumbnail>>(obj["thumbnails"].ToString());
-		var duration = TimeSpan.FromSeconds(obj["duration"].Value<int>());
+		var requestData = JObject.Parse(request.ToString());
+		var thumbnails = JsonConvert.DeserializeObject<List<Thumbnail>>(requestData["thumbnails"].ToString());
+		var duration = TimeSpan.FromSeconds(requestData["duration"].Value<int>());
 		var durationFormatted = duration.ToString(@"hh\:mm\:ss");
-		var type = (HistoryType)obj["type"].Value<int>();
-		var sourceUrl = type == HistoryType.Externally ? obj["sourceUrl"]?.Value<string>() : obj["sourceUrl"]["url"]?.Value<string>();
+		var type = (HistoryType)requestData["type"].Value<int>();
+		var sourceUrl = type == HistoryType.Externally ? requestData["sourceUrl"]?.Value<string>() : requestData["sourceUrl"]["url"]?.Value<string>();
 		var historyResult = new HistoryResult {
-			Id = obj["id"].Value<string>(),
-			Title = obj["title"].Value<string>(),
-			Description = obj["description"]?.Value<string>(),
+			Id = requestData["id"].Value<string>(),
+			Title = requestData["title"].Value<string>(),
+			Description = requestData["description"]?.Value<string>(),
 			SourceUrl = sourceUrl,
 			Duration = durationFormatted,
 			Thumbnails = thumbnails,
-			Owner = obj["owner"]?.Value<string>(),
-			ViewCount = obj["viewCount"]?.Value<string>(),
-			IsLive = obj["isLive"].Value<bool>(),
+			Owner = requestData["owner"]?.Value<string>(),
+			ViewCount = requestData["viewCount"]?.Value<string>(),
+			IsLive = requestData["isLive"].Value<bool>(),
 			MediaType = type,
-			NumberOfVideos = obj["numberOfVideos"]?.Value<string>()
+			NumberOfVideos = requestData["numberOfVideos"]?.Value<string>()
 		};
 		HistoryManager.SaveHistory(historyResult);
 		return Ok();

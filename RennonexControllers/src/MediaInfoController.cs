@@ -42,7 +42,7 @@ public class MediaInfoController : Controller
 
         if (index > 0)
         {
-            MediaInfoCacheItem previousItem = (MediaInfoCacheItem)YouTubeManager.Cache[index - 1];
+            MediaInfoCacheItem previousItem = YouTubeManager.Cache[index - 1];
             json.Add("previous", JToken.FromObject(previousItem.MediaInfo.Id));
         }
 
@@ -55,7 +55,7 @@ public class MediaInfoController : Controller
         //From Cached item
         if (id.NotNullOrEmpty())
         {
-            var item = YouTubeManager.Cache[id] as MediaInfoCacheItem;
+            var item = YouTubeManager.Cache[id];
             if (item == null)
                 return NoContent();
 
@@ -71,13 +71,13 @@ public class MediaInfoController : Controller
 
             if (index > 0)
             {
-                MediaInfoCacheItem previousItem = (MediaInfoCacheItem)YouTubeManager.Cache[index - 1];
+                MediaInfoCacheItem previousItem = YouTubeManager.Cache[index - 1];
                 json.Add("previous", JToken.FromObject(previousItem.MediaInfo.Id));
             }
 
             if (index + 1 < length)
             {
-                MediaInfoCacheItem nextItem = (MediaInfoCacheItem)YouTubeManager.Cache[index + 1];
+                MediaInfoCacheItem nextItem = YouTubeManager.Cache[index + 1];
                 json.Add("next", JToken.FromObject(nextItem.MediaInfo.Id));
             }
 
@@ -116,7 +116,7 @@ public class MediaInfoController : Controller
 
             if (index > 0)
             {
-                MediaInfoCacheItem previousItem = (MediaInfoCacheItem)YouTubeManager.Cache[index - 1];
+                MediaInfoCacheItem previousItem = YouTubeManager.Cache[index - 1];
                 json.Add("previous", JToken.FromObject(previousItem.MediaInfo.Id));
             }
 

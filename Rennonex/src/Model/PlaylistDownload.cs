@@ -61,12 +61,12 @@ namespace Rennonex.Model
                 Timestamp = DateTime.Now
             };
 
-            bool isMp3 = (downloadRequest.Action == DesiredAction.ExtractMp3
+            bool isAudio = (downloadRequest.Action == DesiredAction.ExtractMp3
                 || downloadRequest.Action == DesiredAction.ExtractAac
                 || downloadRequest.Action == DesiredAction.ExtractVorbis);
 
             if (downloadRequest.Folder.IsNullOrEmpty())
-                downloadRequest.Folder = isMp3
+                downloadRequest.Folder = isAudio
                     ? Configuration.GetValue<string>("AudioDownloadFolder")
                     : Configuration.GetValue<string>("VideoDownloadFolder");
 

@@ -51,7 +51,7 @@ namespace Rennonex.Model
 
                     if (mediaLink.As<VideoLink>().StreamQuality < downloadRequest.VideoQuality)
                     {
-                        var choice = (LongConversionOptions)(parent != null ? Configuration.GetValue<int>("LongConversionAction") : 1);
+                        var choice = parent != null ? (LongConversionOptions)Configuration.GetValue<int>("LongConversionAction") : LongConversionOptions.UseWebm;
 
                         if (choice == LongConversionOptions.Unset)
                         {
@@ -323,15 +323,15 @@ namespace Rennonex.Model
                     {
                         foreach (var link in links)
                         {
-                            var part = link.Split('|');
+                            var parts = link.Split('|');
 
-                            if (part[0].Contains(MediaLink.Itag.ToString()))
+                            if (parts[0].Contains(MediaLink.Itag.ToString()))
                             {
-                                MediaLink.Url = part[1].Trim(' ', '\n', '\r');
+                                MediaLink.Url = parts[1].Trim(' ', '\n', '\r');
                             }
-                            else if (part[0].Contains(audioLink.Itag.ToString()))
+                            else if (parts[0].Contains(audioLink.Itag.ToString()))
                             {
-                                audioLink.Url = part[1].Trim(' ', '\n', '\r');
+                                audioLink.Url = parts[1].Trim(' ', '\n', '\r');
                             }
                         }
                     }
@@ -344,11 +344,11 @@ namespace Rennonex.Model
                     {
                         foreach (var link in links)
                         {
-                            var part = link.Split('|');
+                            var parts = link.Split('|');
 
-                            if (part[0].Contains(MediaLink.Itag.ToString()))
+                            if (parts[0].Contains(MediaLink.Itag.ToString()))
                             {
-                                MediaLink.Url = part[1].Trim(' ', '\n', '\r');
+                                MediaLink.Url = parts[1].Trim(' ', '\n', '\r');
                             }
                         }
                     }
@@ -365,11 +365,11 @@ namespace Rennonex.Model
                 {
                     foreach (var link in links)
                     {
-                        var part = link.Split('|');
+                        var parts = link.Split('|');
 
-                        if (part[0].Contains(MediaLink.Itag.ToString()))
+                        if (parts[0].Contains(MediaLink.Itag.ToString()))
                         {
-                            MediaLink.Url = part[1].Trim(' ', '\n', '\r');
+                            MediaLink.Url = parts[1].Trim(' ', '\n', '\r');
                         }
                     }
                 }
@@ -399,16 +399,16 @@ namespace Rennonex.Model
                 task.Downloads[1].Itag = itag;
                 task.Downloads[1].AudioTrackId = videoLink.AudioTrackId;
             }
-            else if (DownloadTask is FileDownloadTask task1)
+            else if (DownloadTask is FileDownloadTask fileTask)
             {
-                task1.Url = MediaLink.Url;
-                task1.SourceUrl = SourceUrl;
-                task1.Itag = itag;
-                task1.AudioTrackId = MediaLink.AudioTrackId;
+                fileTask.Url = MediaLink.Url;
+                fileTask.SourceUrl = SourceUrl;
+                fileTask.Itag = itag;
+                fileTask.AudioTrackId = MediaLink.AudioTrackId;
             }
-            else if (DownloadTask is StreamRecordingTask task2)
+            else if (DownloadTask is StreamRecordingTask recordingTask)
             {
-                task2.Urls[0] = MediaLink.Url;
+                recordingTask.Urls[0] = MediaLink.Url;
             }
 
             FileSystem.AssertFreeSpace(MediaLink.Size, FileName);
