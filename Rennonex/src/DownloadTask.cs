@@ -65,6 +65,6 @@ namespace Rennonex
 		protected void NotifyDownloadProgress(double progress)
 			=> SafeEvent.Raise(() => DownloadProgress?.Invoke(this, progress));
 
-		protected void OnProgressTimerTick(object token) => NotifyDownloadProgress(Progress);
+		protected void OnProgressTimerTick(object state) => NotifyDownloadProgress(Progress);
 	}
 }

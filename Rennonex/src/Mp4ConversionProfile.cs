@@ -12,7 +12,7 @@ public class Mp4ConversionProfile : FfmpegConversionProfile
 	public override string GetFfmpegCommandArgs()
 	{
 		var command = HwaccelConvertPattern;
-		var encoderCommand = string.Empty;
+		var encoder = string.Empty;
 
 		while (
 			HardwareAcceleration.SupportsCUDA_HEVC == null
@@ -27,20 +27,20 @@ public class Mp4ConversionProfile : FfmpegConversionProfile
 		}
 
 		if (HardwareAcceleration.SupportsCUDA_HEVC.Value && VideoScale >= 2160)
-			encoderCommand = "hevc_nvenc";
+			encoder = "hevc_nvenc";
 		else if (HardwareAcceleration.SupportsCUDA_h264.Value)
-			encoderCommand = "h264_nvenc";
+			encoder = "h264_nvenc";
 		else if (HardwareAcceleration.SupportsAmf_HEVC.Value && VideoScale >= 2160)
-			encoderCommand = "hevc_amf";
+			encoder = "hevc_amf";
 		else if (HardwareAcceleration.SupportsAmf_h264.Value)
-			encoderCommand = "h264_amf";
+			encoder = "h264_amf";
 		else if (HardwareAcceleration.SupportsQSV_HEVC.Value && VideoScale >= 2160)
-			encoderCommand = "hevc_qsv";
+			encoder = "hevc_qsv";
 		else if (HardwareAcceleration.SupportsQSV_h264.Value)
-			encoderCommand = "h264_qsv";
+			encoder = "h264_qsv";
 		else
 			command = SoftwareConvertPattern;
 
-		return string.Format(command, Input.First(), VideoScaleCommandArg, OutputFileName, encoderCommand);
+		return string.Format(command, Input.First(), VideoScaleCommandArg, OutputFileName, encoder);
 	}
 }

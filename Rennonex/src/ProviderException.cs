@@ -9,7 +9,7 @@ namespace Rennonex;
 /// </summary>
 public class ProviderException : ApplicationException
 {
-    private readonly Dictionary<string, string> _dictionary = new(1);
+    private readonly Dictionary<string, string> _data = new(1);
 
     /// <summary>
     /// Creates plugin exception
@@ -23,7 +23,7 @@ public class ProviderException : ApplicationException
     public ProviderException(string message, string siteUrl)
         : base(message)
     {
-        _dictionary.Add("Url", siteUrl);
+        _data.Add("Url", siteUrl);
     }
 
     /// <summary>
@@ -34,20 +34,20 @@ public class ProviderException : ApplicationException
     public ProviderException(string message, string siteUrl, MediaInfo mediaInfo)
         : base(message)
     {
-        _dictionary.Add("Url", siteUrl);
+        _data.Add("Url", siteUrl);
         MediaInfo = mediaInfo;
     }
 
-    public override IDictionary Data => _dictionary;
+    public override IDictionary Data => _data;
 
     public MediaInfo MediaInfo { get; private set; }
 
     public string Url
     {
-        get => _dictionary.ContainsKey("Url") ? _dictionary["Url"] : null;
+        get => _data.ContainsKey("Url") ? _data["Url"] : null;
         set
         {
-            if (!_dictionary.ContainsKey("Url")) _dictionary.Add("Url", value);
+            if (!_data.ContainsKey("Url")) _data.Add("Url", value);
         }
     }
 }

@@ -8,11 +8,9 @@ public class WebmConversionProfile : FfmpegConversionProfile
 
 	public override string GetFfmpegCommandArgs()
 	{
-		var args = string.Format(SoftwareArgs
+		return string.Format(SoftwareArgs
 			, InputCommandArgs(Input)
 			, VideoScaleCommandArg, OutputFileName
 		);
-
-		return args;
 	}
 }

@@ -13,7 +13,7 @@ namespace Rennonex
     {
         private Timer _timer;
         private readonly double _period = 10.0; // In minutes
-        private readonly double _startPeriod = 5.0; // In minutes
+        private readonly double _startDelay = 5.0; // In minutes
 
         public YtdlpUpdaterHostedService()
         {
@@ -25,7 +25,7 @@ namespace Rennonex
 
             // The timer does not wait for one DoWork call to finish before the next, so a run that
             // takes longer than the period can overlap the next one.
-            _timer = new Timer(DoWork, null, TimeSpan.FromMinutes(_startPeriod), TimeSpan.FromMinutes(_period));
+            _timer = new Timer(DoWork, null, TimeSpan.FromMinutes(_startDelay), TimeSpan.FromMinutes(_period));
 
             return Task.CompletedTask;
         }
@@ -34,8 +34,7 @@ namespace Rennonex
         {
             Log.Debug("Timed Hosted Ytdlp Update Service is working");
 
-            var ytdlpWrapperRaw = new YtdlpWrapperRaw();
-            ytdlpWrapperRaw.ExecuteSync("-U");
+            new YtdlpWrapperRaw().ExecuteSync("-U");
         }
 
         public Task StopAsync(CancellationToken cancellationToken)

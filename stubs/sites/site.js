@@ -1,8 +1,7 @@
 // Stands in for: the video site the provider (Rennonex/src/Providers/YouTubeDownloadProvider.cs)
 // and the search classes read, on www.youtube.com and youtube.com, and its media host
 // (stream.example: stream bytes, live HLS, images). Every page and answer is computed from the
-// catalogue of catalogue.js. Shapes follow site-standin.md of the notes beside the repository
-// (../shared); the search and trending shape is written out above searchPage.
+// catalogue of catalogue.js; the search and trending shape is written out above searchPage.
 'use strict';
 const fs = require('fs');
 const crypto = require('crypto');
